@@ -1,0 +1,254 @@
+using MongoDB.Driver.GeoJsonObjectModel;
+using System;
+using System.Linq;
+using NetTopologySuite.Geometries;
+using Mars.Common;
+
+namespace Mars.Core.Data.Wrapper.Document
+{
+    /// <summary>
+    /// Converter for geometry objects to handle MongoDB spatial data structures.
+    /// </summary>
+    internal static class MongoDbGeoJsonFactory
+	{
+		/// <summary>
+		/// Maps each geometry to its GeoJSON form. The order of cases matters: MultiLineString,
+		/// MultiPoint and MultiPolygon derive from GeometryCollection, so they must come before it
+		/// or they would be written as generic collections. Likewise LinearRing derives from
+		/// LineString and must come first.
+		/// </summary>
+		public static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonGeometry(Geometry geometry)
+		{
+			switch (geometry)
+			{
+			case MultiLineString multilinestring:
+				return CreateGeoJsonMultiLineString(multilinestring);
+			case MultiPoint multipoint:
+				return CreateGeoJsonMultiPoint(multipoint);
+			case MultiPolygon multipolygon:
+				return CreateGeoJsonMultiPolygon(multipolygon);
+			case GeometryCollection collection:
+				// Converts members recursively, so nested collections keep their structure.
+				return GeoJson.GeometryCollection(collection.Geometries.Select(CreateGeoJsonGeometry).ToArray());
+			case LinearRing linearring:
+				// A ring has no GeoJSON type of its own, so it is stored as a closed line string.
+				// CreateGeometry turns it back into a ring only because its first and last
+				// positions are equal.
+				return CreateGeoJsonLinearRing(linearring);
+			case LineString linestring:
+				return CreateGeoJsonLineString(linestring);
+			case Point point:
+				return CreateGeoJsonPoint(point);
+			case Polygon polygon:
+				return CreateGeoJsonPolygon(polygon);
+			default:
+				throw new ArgumentException($"Geometry of type '{geometry.OgcGeometryType }' is not supported in MongoDB");
+			}
+		}
+
+        /// <summary>
+        /// Reverse of CreateGeoJsonGeometry. Any GeoJSON type not listed here throws
+        /// ArgumentOutOfRangeException.
+        /// </summary>
+        public static Geometry CreateGeometry(GeoJsonGeometry<GeoJson2DCoordinates> geometry)
+        {
+            switch (geometry)
+            {
+                case GeoJsonGeometryCollection<GeoJson2DCoordinates> col:
+                    return CreateGeometryCollection(col);
+                // A line string whose first and last positions are equal is read back as a
+                // LinearRing; this restores rings written by CreateGeoJsonLinearRing. An open line
+                // string of any length stays a plain line string.
+                case GeoJsonLineString<GeoJson2DCoordinates> ls when ls.Coordinates?.Positions?.Count >= 2:
+                    if (ls.Coordinates.Positions.First().Equals(ls.Coordinates.Positions.Last()))
+                    {
+                        return CreateLinearRing(ls);
+                    }
+                    else
+                    {
+                        return CreateLineString(ls);
+                    }
+                // Catches line strings with fewer than two positions or null coordinates, which
+                // the closed-ring check cannot inspect.
+                case GeoJsonLineString<GeoJson2DCoordinates> shortLineString:
+                    return CreateLineString(shortLineString);
+                case GeoJsonMultiLineString<GeoJson2DCoordinates> mls:
+                    return CreateMultiLineString(mls);
+                case GeoJsonMultiPoint<GeoJson2DCoordinates> mp:
+                    return CreateMultiPoint(mp);
+                case GeoJsonMultiPolygon<GeoJson2DCoordinates> mpoly:
+                    return CreateMultiPolygon(mpoly);
+                case GeoJsonPoint<GeoJson2DCoordinates> p:
+                    return CreatePoint(p);
+                case GeoJsonPolygon<GeoJson2DCoordinates> poly:
+                    return CreatePolygon(poly);
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(geometry));
+            }
+        }
+
+        private static GeometryCollection CreateGeometryCollection(
+            GeoJsonGeometryCollection<GeoJson2DCoordinates> geoJsonGeometryCollection)
+        {
+            return new GeometryCollection(geoJsonGeometryCollection.Geometries.Select(CreateGeometry).ToArray());
+        }
+
+        private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonLinearRing(LinearRing linearRing)
+		{
+			var positions = linearRing.CoordinateEnumerable()
+				.Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)).ToArray();
+			// The driver's linear ring coordinates require a closed ring of at least four
+			// positions, so an open or too-short ring throws here.
+			var coordinates = GeoJson.LinearRingCoordinates(positions);
+			return new GeoJsonLineString<GeoJson2DCoordinates>(coordinates);
+		}
+
+		private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonLineString(
+            LineString lineString)
+		{
+			var positions = lineString.CoordinateEnumerable()
+				.Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)).ToArray();
+			return GeoJson.LineString(positions);
+		}
+
+        public static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonPolygon(Polygon polygon)
+        {
+            // Every coordinate the polygon enumerates goes into a single exterior ring; no holes
+            // are passed to the GeoJSON polygon.
+            var positions = polygon.CoordinateEnumerable()
+                .Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)).ToArray();
+
+            var coordinates = GeoJson.LinearRingCoordinates(positions);
+
+            return new GeoJsonPolygon<GeoJson2DCoordinates>(
+                new GeoJsonPolygonCoordinates<GeoJson2DCoordinates>(
+                    exterior: coordinates));
+        }
+
+        private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonMultiPolygon(
+            MultiPolygon multiPolygon)
+        {
+            // Each member polygon becomes one GeoJSON polygon whose exterior ring holds all of
+            // that polygon's enumerated coordinates.
+            var enumerable = multiPolygon.OfType<Polygon>().Select(geometry =>
+                geometry.CoordinateEnumerable()
+                    .Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)))
+                .Select(sequence => new GeoJsonPolygonCoordinates<GeoJson2DCoordinates>(
+                    new GeoJsonLinearRingCoordinates<GeoJson2DCoordinates>(sequence)));
+
+            return GeoJson.MultiPolygon(enumerable.ToArray());
+        }
+
+        private static GeoJsonPoint<GeoJson2DCoordinates> CreateGeoJsonPoint(
+			Point point)
+		{
+			return GeoJson.Point(new GeoJson2DCoordinates(point.X, point.Y));
+		}
+
+        private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonMultiPoint(
+            MultiPoint multiPoint)
+        {
+            // OfType keeps only Point members, so any member that is not a Point is left out of
+            // the result.
+            var enumerable = multiPoint.Geometries.OfType<Point>()
+                .Select(p => new GeoJson2DCoordinates(p.X, p.Y));
+            return new GeoJsonMultiPoint<GeoJson2DCoordinates>(new GeoJsonMultiPointCoordinates<GeoJson2DCoordinates>(enumerable));
+        }
+
+        private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonMultiLineString(
+            MultiLineString multiLineString)
+        {
+            // Each member line string becomes one coordinate list, in the same order.
+            var enumerable1 = multiLineString.Geometries.OfType<LineString>().Select(p1 =>
+            {
+                var enumerable2 = p1.CoordinateEnumerable().Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y));
+                return new GeoJsonLineStringCoordinates<GeoJson2DCoordinates>(enumerable2);
+            });
+            
+            return new GeoJsonMultiLineString<GeoJson2DCoordinates>(
+                new GeoJsonMultiLineStringCoordinates<GeoJson2DCoordinates>(enumerable1));
+        }
+
+        private static LinearRing CreateLinearRing(GeoJsonLineString<GeoJson2DCoordinates> linearRing)
+        {
+            return new LinearRing(linearRing.Coordinates.Positions
+                .Select(externalCoordinate => new Coordinate(externalCoordinate.X, externalCoordinate.Y)).ToArray());
+        }
+
+        private static LineString CreateLineString(GeoJsonLineString<GeoJson2DCoordinates> lineString)
+        {
+            return CreateLineString(lineString.Coordinates);
+        }
+
+        private static LineString CreateLineString(GeoJsonLineStringCoordinates<GeoJson2DCoordinates> lineString)
+        {
+            return new LineString(lineString.Positions.Select(externalCoordinate =>
+                    new Coordinate(externalCoordinate.X, externalCoordinate.Y))
+                .ToArray());
+        }
+
+        private static Polygon CreatePolygon(GeoJsonPolygon<GeoJson2DCoordinates> geoJsonPolygon)
+        {
+            return CreatePolygon(geoJsonPolygon.Coordinates);
+        }
+
+        private static Polygon CreatePolygon(GeoJsonPolygonCoordinates<GeoJson2DCoordinates> geoJsonPolygon)
+        {
+            // The exterior ring is cast to line string coordinates to reach its positions. The
+            // closing position is kept, so the LinearRing stays closed.
+            var polygon = new Polygon(
+                new LinearRing(
+                    ((GeoJsonLineStringCoordinates<GeoJson2DCoordinates>)geoJsonPolygon.Exterior).Positions
+                    .Select(externalCoordinate => new Coordinate(externalCoordinate.X, externalCoordinate.Y))
+                        .ToArray()));
+
+            // Each hole is built as its own polygon, so it can be cut out of the exterior instead
+            // of being passed as an interior ring.
+            var holes = geoJsonPolygon.Holes
+                .Select(holeRing => new Polygon(
+                    new LinearRing(
+                        ((GeoJsonLineStringCoordinates<GeoJson2DCoordinates>)holeRing)
+                        .Positions.Select(externalCoordinate =>
+                            new Coordinate(externalCoordinate.X, externalCoordinate.Y))
+                            .ToArray())));
+
+            // Subtracts the holes one at a time, starting from the exterior polygon. If a
+            // difference does not yield a single Polygon, for example when a hole splits the area
+            // into a MultiPolygon, the cast throws.
+            return holes.Aggregate(polygon,
+                (Func<Polygon, Polygon, Polygon>)((current, hole) => (Polygon)current.Difference(hole)));
+        }
+
+        private static MultiPolygon CreateMultiPolygon(
+            GeoJsonMultiPolygon<GeoJson2DCoordinates> geoJsonMultiPolygon)
+        {
+            // The method group binds to the overload that takes polygon coordinates, since the
+            // multipolygon holds coordinates rather than GeoJSON polygons.
+            var polygons = geoJsonMultiPolygon.Coordinates.Polygons.Select(CreatePolygon);
+            return new MultiPolygon(polygons.ToArray());
+        }
+
+        private static MultiPoint CreateMultiPoint(
+            GeoJsonMultiPoint<GeoJson2DCoordinates> geoJsonMultiPoint)
+        {
+            var geometries = geoJsonMultiPoint.Coordinates.Positions.Select(externalCoordinates =>
+                new Point(externalCoordinates.X, externalCoordinates.Y));
+            return new MultiPoint(geometries.ToArray());
+        }
+
+        private static Point CreatePoint(
+            GeoJsonPoint<GeoJson2DCoordinates> geoJsonPoint)
+        {
+            return new Point(geoJsonPoint.Coordinates.X, geoJsonPoint.Coordinates.Y);
+        }
+
+        private static MultiLineString CreateMultiLineString(
+            GeoJsonMultiLineString<GeoJson2DCoordinates> geoJsonMultiLineString)
+        {
+            // The method group binds to the overload that takes line string coordinates.
+            var geometries = geoJsonMultiLineString.Coordinates.LineStrings.Select(CreateLineString);
+
+            return new MultiLineString(geometries.ToArray());
+        }
+    }
+}
