@@ -5,8 +5,8 @@ using Newtonsoft.Json;
 namespace Mars.Interfaces.Model.Converters
 {
     /// <summary>
-    /// Maps output-kind aliases, compared without case, to OutputKind values. Null and unknown text
-    /// give OutputTargetType.None rather than an OutputKind.
+    /// Maps output-kind aliases, compared without case, to OutputKind values. Null gives
+    /// OutputTargetType.None rather than an OutputKind; unknown text gives null (no kind).
     /// </summary>
     internal class OutputKindConverter : JsonConverter
     {
@@ -79,7 +79,7 @@ namespace Mars.Interfaces.Model.Converters
                 return OutputKind.Changes;
             }
 
-            return OutputTargetType.None;
+            return null;
         }
 
         public override bool CanConvert(Type objectType)

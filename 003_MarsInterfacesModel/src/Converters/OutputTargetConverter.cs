@@ -15,6 +15,11 @@ namespace Mars.Interfaces.Model.Converters
             "csv", "csvOutput", "csv-output"
         };
 
+        private static readonly string[] RedisOptionKeys =
+        {
+            "redis"
+        };
+
         private static readonly string[] AscOutputOptionKeys =
         {
             "asc"
@@ -106,6 +111,11 @@ namespace Mars.Interfaces.Model.Converters
             if (CsvOutputOptionKeys.Any(s => Equals(s.ToLower(), value)))
             {
                 return OutputTargetType.Csv;
+            }
+
+            if (RedisOptionKeys.Any(s => Equals(s.ToLower(), value)))
+            {
+                return OutputTargetType.Redis;
             }
 
             if (AscOutputOptionKeys.Any(s => Equals(s.ToLower(), value)))
