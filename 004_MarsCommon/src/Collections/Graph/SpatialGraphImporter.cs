@@ -527,7 +527,8 @@ namespace Mars.Common.Collections.Graph {
                 return false;
             }
 
-            for (var i = 0; i < coordinates.Length - 2; i++) {
+            // Every segment is tested, the last one included.
+            for (var i = 0; i <= coordinates.Length - 2; i++) {
                 var onLine = new LineString(new[] {coordinates[i], coordinates[i + 1]});
                 if (onLine.Distance(point) < DistanceEpsilon) {
                     return true;
