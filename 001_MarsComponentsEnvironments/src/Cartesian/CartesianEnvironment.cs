@@ -7,7 +7,6 @@ using NetTopologySuite.Geometries;
 using NetTopologySuite.Utilities;
 using Mars.Interfaces.Environments;
 using Mars.Common;
-using Mars.Components.Layers;
 using Mars.Interfaces.Agents;
 
 namespace Mars.Components.Environments.Cartesian
@@ -158,9 +157,12 @@ namespace Mars.Components.Environments.Cartesian
                 // else pass -> ignore
             }
 
-            // The stored geometry is not replaced; callers receive the translated geometry and the
-            // dictionary keeps the old one.
-            return GeometryFactory.TranslateGeometry(geometry, bearing: bearing, distanceMeters: meters);
+            // The translated geometry is stored, unless the move removed the entity, so a second
+            // move continues from where this one ended.
+            var moved = GeometryFactory.TranslateGeometry(geometry, bearing: bearing, distanceMeters: meters);
+            if (_entities.ContainsKey(entity.ID))
+                _entities[entity.ID] = (values.Item1, moved);
+            return moved;
         }
 
         /// <summary>
@@ -186,10 +188,12 @@ namespace Mars.Components.Environments.Cartesian
             }
 
             var geometry = values.Item2;
-            // Rotates about the centroid, so the shape turns in place; like Move, the stored
-            // geometry stays unchanged.
+            // Rotates about the centroid, so the shape turns in place; like Move, the rotated
+            // geometry is stored.
             var center = geometry.Centroid;
-            return GeometryFactory.RotateGeometry(angle, geometry, center);
+            var rotated = GeometryFactory.RotateGeometry(angle, geometry, center);
+            _entities[entity.ID] = (values.Item1, rotated);
+            return rotated;
         }
 
         /// <summary>
