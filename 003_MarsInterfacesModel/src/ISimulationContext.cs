@@ -15,7 +15,7 @@ namespace Mars.Interfaces
 
 		bool IsTimeReferenced { get; }
 
-		long? MaxTicks { get; }
+		long MaxTicks { get; }
 
 		double ProgressInPercentage { get; }
 

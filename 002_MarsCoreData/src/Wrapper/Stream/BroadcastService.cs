@@ -1,5 +1,5 @@
-using Mars.Common.Socket;
-using Mars.Common.Socket.Server;
+using WebSocketSharp;
+using WebSocketSharp.Server;
 
 namespace Mars.Core.Data.Wrapper.Stream
 {

@@ -1,4 +1,4 @@
-using Mars.Common.Socket;
+using WebSocketSharp;
 using Mars.Interfaces.Environments;
 using Mars.Interfaces.Layers;
 using Mars.Interfaces.Model;

@@ -1,5 +1,6 @@
 using Mars.Common.Core.Logging;
-using Mars.Common.Socket.Server;
+using WebSocketSharp;
+using WebSocketSharp.Server;
 using System;
 using System.Collections.Generic;
 using System.Net;

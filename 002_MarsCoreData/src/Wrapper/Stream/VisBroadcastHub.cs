@@ -1,5 +1,5 @@
 using Mars.Common.Core;
-using Mars.Common.Socket;
+using WebSocketSharp;
 using Mars.Interfaces.Environments;
 using Mars.Interfaces.Layers;
 using Mars.Interfaces.Model;

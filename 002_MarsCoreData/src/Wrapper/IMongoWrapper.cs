@@ -1,0 +1,9 @@
+namespace Mars.Core.Data.Wrapper
+{
+    /// <summary>
+    /// Marks the output target that writes to MongoDB.
+    /// </summary>
+    public interface IMongoWrapper
+    {
+    }
+}

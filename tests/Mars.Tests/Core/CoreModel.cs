@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mars.Core.Data;
+using Mars.Core.Model;
+using Mars.Core.Model.Implementation;
+using Mars.Interfaces.Agents;
+using Mars.Interfaces.Annotations;
+using Mars.Interfaces.Layers;
+using Mars.Interfaces.Model;
+
+namespace Mars.Tests.Core
+{
+	public interface IWeatherLayer : ILayer
+	{
+	}
+
+	public class WeatherLayer : IWeatherLayer
+	{
+		public WeatherLayer(double temperature, string region = "north")
+		{
+			Temperature = temperature;
+			Region = region;
+		}
+
+		public double Temperature { get; }
+
+		public string Region { get; }
+
+		[PropertyDescription(Name = "rain")]
+		public int Rain { get; set; }
+	}
+
+	/// <summary>Takes the weather layer in its constructor.</summary>
+	public class FieldLayer : ILayer
+	{
+		public FieldLayer(IWeatherLayer weather)
+		{
+			Weather = weather;
+		}
+
+		public IWeatherLayer Weather { get; }
+
+		[PropertyDescription(Name = "size", Required = true)]
+		public int Size { get; set; }
+	}
+
+	public class Cow : IAgent<FieldLayer>
+	{
+		private FieldLayer _layer;
+
+		public Guid ID { get; set; }
+
+		[PropertyDescription(Name = "name")]
+		public string Name { get; set; }
+
+		[PropertyDescription(Name = "weight", Required = true)]
+		public double Weight { get; set; }
+
+		[PropertyDescription(Name = "herd")]
+		public string Herd { get; set; }
+
+		public FieldLayer Layer => _layer;
+
+		public void Init(FieldLayer layer) => _layer = layer;
+
+		public void Tick()
+		{
+		}
+	}
+
+	public class Calf : IAgent
+	{
+		public Calf(string name, int age)
+		{
+			Name = name;
+			Age = age;
+		}
+
+		public Guid ID { get; set; }
+
+		public string Name { get; }
+
+		public int Age { get; }
+
+		public void Tick()
+		{
+		}
+	}
+
+	/// <summary>Has no logger for any type.</summary>
+	internal class NoLoggers : ISerializerManager
+	{
+		public IDictionary<TypeElement, IGeneratedTypeLogger> EntityLoggers { get; } =
+			new Dictionary<TypeElement, IGeneratedTypeLogger>();
+
+		public IEnumerable<IGeneratedLayerLogger> LayerLoggers => Enumerable.Empty<IGeneratedLayerLogger>();
+	}
+
+	internal static class CoreModel
+	{
+		public const string WeatherMapping = """{"name":"temperature","value":21.5},{"name":"rain","value":3}""";
+		public const string FieldMapping = """{"name":"size","value":40}""";
+
+		public static ModelContainer NewContainer(IConfigLoader loader = null)
+		{
+			var container = loader == null ? new ModelContainer() : new ModelContainer(loader);
+			container.AddLayer<FieldLayer>();
+			container.AddLayer<WeatherLayer>(typeof(IWeatherLayer));
+			container.AddAgent<Cow, FieldLayer>();
+			container.AddAgent<Calf, FieldLayer>();
+			return container;
+		}
+
+		/// <summary>The config: both layers, both agents on the CSV file, and a mapping of no type.</summary>
+		public static string Config(string weather = WeatherMapping, string field = FieldMapping)
+		{
+			var csv = Path.Combine(AppContext.BaseDirectory, "Data", "core", "cows.csv").Replace('\\', '/');
+			return $$"""
+			{
+				"id": "core-test",
+				"layers": [
+					{ "name": "WeatherLayer", "individual": [ {{weather}} ] },
+					{ "name": "FieldLayer", "individual": [ {{field}} ] }
+				],
+				"agents": [
+					{ "name": "Cow", "count": 2, "file": "{{csv}}",
+					  "individual": [ { "name": "name", "field": "label" }, { "name": "herd", "value": "south" } ] },
+					{ "name": "Calf", "file": "{{csv}}", "individual": [ { "name": "name", "field": "label" } ] }
+				],
+				"entities": [ { "name": "Ghost" } ]
+			}
+			""";
+		}
+	}
+}
