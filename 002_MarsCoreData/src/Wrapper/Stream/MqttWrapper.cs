@@ -13,49 +13,51 @@ namespace Mars.Core.Data.Wrapper.Stream
     /// </summary>
     public class MqttWrapper : AbstractWrapper<MqttOptions>
     {
-        private readonly IMqttServer _server;
+        private readonly MqttServer _server;
 
         public MqttWrapper(IConfigLoader config, ISerializerManager serializer, MqttOptions options) : base(config, serializer, options)
         {
-            var factory = new MqttFactory();
-            _server = factory.CreateMqttServer();
-            _server.UseClientConnectedHandler(OnOpen);
-            _server.UseClientDisconnectedHandler(OnClose);
-            _server.UseApplicationMessageReceivedHandler(OnMessage);
-            _server.ClientSubscribedTopicHandler =
-                new MqttServerClientSubscribedTopicHandlerDelegate(HandleSubscription);
+            var factory = new MqttServerFactory();
+            var b = new MqttServerOptionsBuilder()
+                    .WithDefaultEndpoint()
+                    .WithConnectionBacklog(100)
+                    .WithDefaultEndpointPort(1884);
+            _server = factory.CreateMqttServer(b.Build());
+            _server.ClientConnectedAsync += OnOpen;
+            _server.ClientDisconnectedAsync += OnClose;
+            _server.InterceptingPublishAsync += OnMessage;
+            _server.ClientSubscribedTopicAsync += HandleSubscription;
         }
 
-        private void HandleSubscription(MqttServerClientSubscribedTopicEventArgs obj)
-        {
-            
-        }
-
-        private Task OnMessage(MqttApplicationMessageReceivedEventArgs arg)
+        private Task HandleSubscription(ClientSubscribedTopicEventArgs obj)
         {
             return Task.CompletedTask;
         }
 
-        private void OnClose(MqttServerClientDisconnectedEventArgs obj)
+        private Task OnMessage(InterceptingPublishEventArgs arg)
         {
+            return Task.CompletedTask;
         }
 
-        private void OnOpen(MqttServerClientConnectedEventArgs args)
+        private Task OnClose(ClientDisconnectedEventArgs obj)
         {
+            return Task.CompletedTask;
+        }
+
+        private Task OnOpen(ClientConnectedEventArgs args)
+        {
+            return Task.CompletedTask;
         }
 
         /// <summary>
         /// Blocks until the broker is listening on port 1884 with a backlog of 100 pending
-        /// connections; a start failure surfaces here as an exception from Wait.
+        /// connections (set when the server is created); a start failure surfaces here as an
+        /// exception from Wait.
         /// </summary>
         public override void Setup()
         {
             base.Setup();
-            var b = new MqttServerOptionsBuilder()
-                    .WithConnectionBacklog(100)
-                    .WithDefaultEndpointPort(1884);
-            
-            var task = _server.StartAsync(b.Build());
+            var task = _server.StartAsync();
             task.Wait();
         }
 
