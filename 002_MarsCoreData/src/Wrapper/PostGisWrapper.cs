@@ -118,9 +118,6 @@ namespace Mars.Core.Data.Wrapper
                 throw new ArgumentException($"The connected postgres '{_connection.Host}:{_connection.Port}' " +
                                             "does not support spatial operations. Please deploy the latest PostGIS or enabling the PostGIS plugin, described here: https://postgis.net/install/ ");
             }
-            // Mapping is also applied to this connection, which may have been created before the
-            // global mapper was set.
-            _connection.TypeMapper.UseNetTopologySuite();
             SetupTableSchema(_simulationIdentifier, _sourceTable);
             _schemaSetupFinished = true;
         }
@@ -197,9 +194,9 @@ namespace Mars.Core.Data.Wrapper
                 string targetIndexIdentifier = fullQualifiedTableSource.Replace(".", "_") + "_index";
                 if (_typeElement != null)
                 {
-                    // Mapped properties become extra columns, except the fixed key, is_ring and
-                    // geom columns and any geometry or position properties, which are held in
-                    // geom.
+                    // Mapped properties become extra columns (quoted, lower case as unquoted names
+                    // are folded, with the SQL type of their values), except the fixed key, is_ring
+                    // and geom columns and any geometry or position properties, which are held in geom.
                     var extraProperties = _typeElement.Properties.Where(type =>
                         type.Value.IsMappingProperty && type.Key != "key" && type.Key != "is_ring" && type.Key != "geom" &&
                         !type.Value.IsGeometry && !type.Value.IsPosition).ToList();
@@ -207,7 +204,7 @@ namespace Mars.Core.Data.Wrapper
                 key integer PRIMARY KEY, 
                 is_ring boolean, 
                 geom geography
-                {(extraProperties.Count > 0 ? "," + string.Join(", ", extraProperties) : "")}
+                {(extraProperties.Count > 0 ? "," + string.Join(", ", extraProperties.Select(type => $"\"{type.Key.ToLowerInvariant()}\" {SqlType(type.Value.TypeReference)}")) : "")}
             );";
                 }
                 else
@@ -225,6 +222,14 @@ namespace Mars.Core.Data.Wrapper
             }
         }
         
+        private static string SqlType(Type type) => Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) switch
+        {
+            TypeCode.Boolean => "boolean",
+            >= TypeCode.SByte and <= TypeCode.UInt64 => "integer",
+            >= TypeCode.Single and <= TypeCode.Decimal => "double precision",
+            _ => "text"
+        };
+
         public override void Insert(int key, IDomainData data)
         {
             if (data == null)
@@ -343,9 +348,9 @@ namespace Mars.Core.Data.Wrapper
                 case ConjunctiveWhere conWhere:
                     // Nested clauses are joined without parentheses, so the SQL operator
                     // precedence decides how mixed groups combine.
-                    return string.Join(" OR ", conWhere.Conditions.Select(condition => CompileConditions(condition, command)));
+                    return string.Join(" AND ", conWhere.Conditions.Select(condition => CompileConditions(condition, command)));
                 case DisjunctiveWhere disWhere:
-                    return string.Join(" AND ", disWhere.Conditions.Select(condition => CompileConditions(condition, command)));
+                    return string.Join(" OR ", disWhere.Conditions.Select(condition => CompileConditions(condition, command)));
                 case EqualityCondition eqCondition:
                     // Parameter names are numbered by how many parameters the command already
                     // holds, so nested conditions get v0, v1, v2 and so on without clashes.

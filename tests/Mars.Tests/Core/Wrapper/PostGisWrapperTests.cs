@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mars.Core.Data.Entities;
+using Mars.Core.Data.Wrapper;
+using Mars.Core.Data.Wrapper.Relational;
+using Mars.Interfaces.Data;
+using Mars.Interfaces.Model;
+using Mars.Interfaces.Model.Options;
+using NetTopologySuite.Geometries;
+using Npgsql;
+using Xunit;
+using Position = Mars.Interfaces.Environments.Position;
+
+namespace Mars.Tests.Core.Wrapper
+{
+	/// <summary>
+	/// Needs PostgreSQL with PostGIS on this machine (user and password postgres).
+	/// </summary>
+	public class PostGisWrapperTests : SpatialWrapperTests
+	{
+		private class PostgresOptions : AbstractEndpointOptions
+		{
+		}
+
+		private class Cow
+		{
+			public string Name { get; set; }
+			public int Age { get; set; }
+			public double Weight { get; set; }
+			public bool Alive { get; set; }
+			public Position Position { get; set; }
+			public Guid ID { get; set; }
+		}
+
+		private static readonly PostgresOptions Options = new()
+			{ Host = "127.0.0.1", Port = 5432, HostUserName = "postgres", HostPassword = "postgres" };
+
+		// A schema of its own for each test, so that runs never share tables.
+		private readonly string _run = "run_" + Guid.NewGuid().ToString("N");
+
+		protected override AbstractOperationWrapper Create() => new PostGisWrapper(Options, _run, "shapes");
+
+		private object Sql(string sql, params object[] values)
+		{
+			using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
+				{ Host = Options.Host, Port = Options.Port, Username = Options.HostUserName, Password = Options.HostPassword }
+				.ConnectionString);
+			connection.Open();
+			PostgresMigrationHelper.SetupDatabase(connection, "mars");
+			using var command = new NpgsqlCommand(sql, connection);
+			foreach (var value in values) command.Parameters.Add(new NpgsqlParameter { Value = value });
+			return command.ExecuteScalar();
+		}
+
+		private object Columns(string table) => Sql(
+			"SELECT string_agg(column_name || ' ' || data_type, ', ' ORDER BY ordinal_position) " +
+			"FROM information_schema.columns WHERE table_schema = $1 AND table_name = $2", _run, table);
+
+		protected override void AssertCleared() => Assert.Equal(DBNull.Value, Columns("shapes"));
+
+		[Fact]
+		public void ReadKeysJoinsTheConditions()
+		{
+			var wrapper = (PostGisWrapper)Wrapper;
+			foreach (var key in new[] { 1, 2, 3 }) wrapper.Insert(key, new GeometryData(key, new Point(10, 50 + key)));
+			Condition Key(int value, bool negated = false) =>
+				new EqualityCondition { Attribute = "key", Value = value, IsNegated = negated };
+			IEnumerable<int> Read(ISelection where) =>
+				wrapper.ReadKeys(new Query { SelectionClause = where }).OrderBy(key => key);
+
+			Assert.Empty(Read(new ConjunctiveWhere { Conditions = new[] { Key(1), Key(2) } }));
+			Assert.Equal(new[] { 1, 2 }, Read(new DisjunctiveWhere { Conditions = new[] { Key(1), Key(2) } }));
+			Assert.Equal(new[] { 2, 3 }, Read(new ConjunctiveWhere { Conditions = new[] { Key(1, true) } }));
+		}
+
+		[Fact]
+		public void TypeElementPropertiesBecomeColumns()
+		{
+			using var wrapper = new PostGisWrapper(Options, _run, new EntityType(typeof(Cow)));
+			Assert.Empty(wrapper.ScanKeys());
+			Assert.Equal("key integer, is_ring boolean, geom USER-DEFINED, " +
+			             "name text, age integer, weight double precision, alive boolean", Columns("cow"));
+		}
+
+		public override void Dispose()
+		{
+			base.Dispose();
+			Sql($"DROP SCHEMA IF EXISTS \"{_run}\" CASCADE");
+		}
+	}
+}
