@@ -94,10 +94,8 @@ namespace Mars.Core.Data.Compiler
             // leaves Id unchanged.
             set {
                 _id = value;
-                // Keeps the first 30 characters of the standard 36-character form, for example
-                // "0f8fad5b-d9cb-469f-a165-70867728950e" becomes "0f8fad5b-d9cb-469f-a165-708677",
-                // so two ids that differ only in the last six characters share an IdString.
-                IdString = value.ToString().Substring(0, 30);
+                // Keeps the whole standard 36-character form, so IdString equals the ID as text.
+                IdString = value.ToString();
             }
         }
 

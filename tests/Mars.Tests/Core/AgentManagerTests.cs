@@ -22,7 +22,8 @@ namespace Mars.Tests.Core
 			container.CreateModel(container.ModelDescription, CoreModel.Config());
 			container.Resolve(container.ModelDescription);
 			_field = (FieldLayer)container.Layers[typeof(FieldLayer)];
-			_manager = new AgentManagerImpl(loader, _runtimeModel, container, new NoLoggers());
+			_manager = new AgentManagerImpl(loader, _runtimeModel, container,
+				new SerializerManager(loader, new SimulationContext(), _runtimeModel, container));
 		}
 
 		[Fact]

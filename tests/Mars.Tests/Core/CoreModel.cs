@@ -1,14 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using Mars.Core.Data;
 using Mars.Core.Model;
 using Mars.Core.Model.Implementation;
 using Mars.Interfaces.Agents;
 using Mars.Interfaces.Annotations;
 using Mars.Interfaces.Layers;
-using Mars.Interfaces.Model;
 
 namespace Mars.Tests.Core
 {
@@ -87,15 +83,6 @@ namespace Mars.Tests.Core
 		public void Tick()
 		{
 		}
-	}
-
-	/// <summary>Has no logger for any type.</summary>
-	internal class NoLoggers : ISerializerManager
-	{
-		public IDictionary<TypeElement, IGeneratedTypeLogger> EntityLoggers { get; } =
-			new Dictionary<TypeElement, IGeneratedTypeLogger>();
-
-		public IEnumerable<IGeneratedLayerLogger> LayerLoggers => Enumerable.Empty<IGeneratedLayerLogger>();
 	}
 
 	internal static class CoreModel

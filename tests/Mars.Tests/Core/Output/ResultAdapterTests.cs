@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Mars.Core.Data.Wrapper;
+using Mars.Core.Data.Wrapper.Document;
+using Mars.Interfaces.Model.Options;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Newtonsoft.Json.Linq;
+using StackExchange.Redis;
+using WebSocketSharp;
+using Xunit;
+
+namespace Mars.Tests.Core.Output
+{
+	/// <summary>Needs Redis on 127.0.0.1:6379 and the MongoDB stand-in on 127.0.0.1:27017.</summary>
+	public class ResultAdapterTests
+	{
+		private const string Servers = """
+			"mongoOptions": { "host": "127.0.0.1" }, "redisOptions": { "host": "127.0.0.1" }
+			""";
+
+		private static T Poll<T>(Func<T> read, Func<T, bool> done)
+		{
+			var value = read();
+			for (var i = 0; i < 100 && !done(value); i++)
+			{
+				Thread.Sleep(50);
+				value = read();
+			}
+
+			return value;
+		}
+
+		private static ResultAdapter Start(OutputRun run)
+		{
+			var adapter = new ResultAdapter(run.Loader, run.Serializers, run.Context, run.RuntimeModel);
+			adapter.Setup();
+			return adapter;
+		}
+
+		[Fact]
+		public void MongoDbOutputWritesAFramePerAgent()
+		{
+			var run = new OutputRun(sheep: """, "output": "mongodb" """, globals: Servers);
+			using var adapter = Start(run);
+			run.Context.CurrentTick = 1;
+			adapter.WriteResults(1);
+
+			// The wrapper does not wait for its insert, so the frames are polled for.
+			using var connection = new MongoConnection(new MongoOptions { Host = "127.0.0.1" });
+			var frames = Poll(() => connection.GetCollection<BsonDocument>(run.Loader.SimulationIdentifier + "-kf")
+				.Find(FilterDefinition<BsonDocument>.Empty).ToList(), list => list.Count >= 3);
+
+			Assert.Equal(run.Sheep.Select(sheep => sheep.ID.ToString()).OrderBy(id => id),
+				frames.Select(frame => frame["agentId"].AsString).OrderBy(id => id));
+			var berta = frames.Single(frame => frame["agentId"] == run.Sheep[0].ID.ToString());
+			Assert.Equal("Sheep", berta["type"].AsString);
+			Assert.Equal(1, berta["tick"].ToInt64());
+			Assert.Equal(new BsonArray { 10.0, 53.5 }, berta["position"]);
+			Assert.Contains((BsonValue)"Berta", berta["values"].AsBsonArray);
+		}
+
+		[Fact]
+		public void RedisOutputWritesAKeyPerAgentAndTick()
+		{
+			var run = new OutputRun(sheep: """, "output": "redis" """, cow: """, "output": "redis" """, globals: Servers);
+			using (var adapter = Start(run))
+			{
+				run.Context.CurrentTick = 2;
+				adapter.WriteResults(2);
+			}
+
+			using var redis = ConnectionMultiplexer.Connect("127.0.0.1:6379");
+			var database = redis.GetDatabase();
+			var sheep = run.Sheep[1];
+			var member = Poll(() => database.SortedSetRangeByRank($"{sheep.ID}_2"), members => members.Length > 0).Single();
+			Assert.Equal("Clara", (string)JObject.Parse(member)["Name"]);
+			var position = database.GeoPosition($"{sheep.ID}_2", member);
+			Assert.Equal(11, position.Value.Longitude, 3);
+			Assert.Equal(53.5, position.Value.Latitude, 3);
+
+			var cow = run.Cows[0];
+			var json = Poll(() => database.StringGet($"{cow.ID}_2"), value => value.HasValue);
+			Assert.Equal(cow.ID.ToString(), (string)JObject.Parse(json)["id"]);
+			Assert.False(database.KeyExists($"{cow.ID}_1"));
+		}
+
+		[Fact]
+		public void LiveVisualizationSendsLayersAgentsAndProgress()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			var run = new OutputRun(sheep: """, "pythonVisualization": true """,
+				globals: $$""" "webSocketOptions": { "port": {{port}}, "sendingIntervalInMilliseconds": 30 } """);
+			var options = run.Loader.SimulationConfig.Globals.WebSocketOptions;
+
+			using var adapter = Start(run);
+			var vis = new BlockingCollection<string>();
+			var progress = new BlockingCollection<string>();
+			using var visClient = new WebSocket($"ws://127.0.0.1:{port}/vis");
+			using var progressClient = new WebSocket($"ws://127.0.0.1:{port}/progress");
+			visClient.OnMessage += (_, e) => vis.Add(e.Data);
+			progressClient.OnMessage += (_, e) => progress.Add(e.Data);
+			visClient.Connect();
+			progressClient.Connect();
+
+			Assert.True(vis.TryTake(out var layers, 5000));
+			var layerMessage = JObject.Parse(layers);
+			Assert.Equal(4, (double)layerMessage["worldSize"]["maxX"]);
+			Assert.Equal(8, layerMessage["rasters"][0]["cells"].Count());
+			Assert.True(progress.TryTake(out var state, 5000));
+			Assert.Equal(10, (long)JObject.Parse(state)["maxTicks"]);
+
+			run.Context.CurrentTick = 1;
+			adapter.WriteResults(1);
+			Assert.True(vis.TryTake(out var agents, 5000));
+			var entities = JArray.Parse(agents);
+			Assert.Equal(new[] { 10.0, 11, 12 }, entities.Select(entity => (double)entity["x"]).OrderBy(x => x));
+
+			visClient.Send("""{"timeToWaitInMilliseconds": -5}""");
+			Assert.Equal(0, Poll(() => options.SendingIntervalInMilliseconds, interval => interval == 0));
+			adapter.TearDown();
+		}
+	}
+}
