@@ -9,6 +9,7 @@ wait_port() { for _ in $(seq 1 120); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/
 dotnet build Mars.sln -nologo -v q
 dotnet build stubs/MongoStub -nologo -v q
 
+pg_lsclusters -h | grep -q '^15 *main ' || pg_createcluster 15 main >/dev/null
 pg_ctlcluster 15 main start 2>/dev/null || true
 redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --save '' --daemonize yes >/dev/null
 if ! (echo > /dev/tcp/127.0.0.1/27017) 2>/dev/null; then
