@@ -12,12 +12,6 @@ namespace Mars.Common.Collections.KNNGraph {
 
         private readonly Random _random;
 
-        /// <summary>
-        /// A generator with a fixed seed, for repeatable graphs.
-        /// </summary>
-        public DefaultRandomGenerator(int seed) : this(new Random(seed)) {
-        }
-
         private DefaultRandomGenerator(Random random) {
             _random = random;
         }
