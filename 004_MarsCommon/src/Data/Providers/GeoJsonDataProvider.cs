@@ -44,8 +44,7 @@ namespace Mars.Common.Data.Providers
                 {
                     InputConfiguration = inputConfiguration,
                     Geometry = feature.Geometry,
-                    Data = feature.Attributes?.GetNames().ToDictionary(name => name, name => feature.Attributes[name])
-                           ?? new Dictionary<string, object>()
+                    Attributes = feature.Attributes
                 })
                 .ToList();
         }

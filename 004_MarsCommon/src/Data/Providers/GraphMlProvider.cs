@@ -24,7 +24,7 @@ namespace Mars.Common.Data.Providers
 
         public IEnumerable<IDomainData> Import(Stream source, InputConfiguration inputConfiguration = null)
         {
-            return Read(XDocument.Load(new MemoryStream(ProviderUtils.ReadAll(source))), inputConfiguration);
+            return Read(ProviderUtils.LoadXml(source), inputConfiguration);
         }
 
         private static List<IDomainData> Read(XDocument document, InputConfiguration inputConfiguration)

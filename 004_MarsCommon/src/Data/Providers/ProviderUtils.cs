@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Xml.Linq;
 using Mars.Interfaces.Data;
 using Mars.Interfaces.Model;
 using NetTopologySuite.Geometries;
@@ -45,6 +46,14 @@ namespace Mars.Common.Data.Providers
         {
             using var reader = new StreamReader(new MemoryStream(ReadAll(stream)), StrictUtf8, true);
             return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// The stream's content as an XML document.
+        /// </summary>
+        public static XDocument LoadXml(Stream stream)
+        {
+            return XDocument.Load(new MemoryStream(ReadAll(stream)));
         }
 
         /// <summary>

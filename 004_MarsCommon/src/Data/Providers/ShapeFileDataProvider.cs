@@ -18,7 +18,7 @@ namespace Mars.Common.Data.Providers
                 {
                     InputConfiguration = inputConfiguration,
                     Geometry = feature.Geometry,
-                    Data = feature.Attributes.GetNames().ToDictionary(name => name, name => feature.Attributes[name])
+                    Attributes = feature.Attributes
                 })
                 .ToList();
         }

@@ -20,7 +20,7 @@ namespace Mars.Common.Data.Providers
 
         public IEnumerable<IDomainData> Import(Stream source, InputConfiguration inputConfiguration = null)
         {
-            return Read(XDocument.Load(new MemoryStream(ProviderUtils.ReadAll(source))), inputConfiguration);
+            return Read(ProviderUtils.LoadXml(source), inputConfiguration);
         }
 
         private static List<IDomainData> Read(XDocument document, InputConfiguration inputConfiguration)
@@ -33,7 +33,7 @@ namespace Mars.Common.Data.Providers
         /// <summary>
         /// The attributes (namespace declarations left out) and child elements of the element.
         /// </summary>
-        internal static IDictionary<string, object> ReadData(XElement element)
+        private static IDictionary<string, object> ReadData(XElement element)
         {
             var data = new Dictionary<string, object>();
             foreach (var attribute in element.Attributes().Where(attribute => !attribute.IsNamespaceDeclaration))
