@@ -43,7 +43,5 @@ namespace Mars.Interfaces.Layers
 		{
 			return type != null && typeof(ILayer).IsAssignableFrom(type);
 		}
-
-		public override string ToString() => Name;
 	}
 }
