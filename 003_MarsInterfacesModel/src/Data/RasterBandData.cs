@@ -21,7 +21,7 @@ namespace Mars.Interfaces.Data
 		public double? NoDataValue { get; set; }
 
 		/// <summary>
-		/// Cell values indexed [row, column], row 0 at the top.
+		/// Cell values indexed [column, row], row 0 at the bottom.
 		/// </summary>
 		public double[,] Matrix { get; set; }
 

@@ -83,7 +83,7 @@ namespace Mars.Common.Data
                 case Input input:
                     return ImportSource(input);
                 case DataTable dataTable:
-                    return DataTableProvider.Import(dataTable);
+                    return DataTableProvider.Import(dataTable, inputConfiguration);
                 case Stream stream:
                     return ImportStream(null, stream, inputConfiguration);
                 case string uri:
@@ -197,9 +197,9 @@ namespace Mars.Common.Data
             bool invalidChars = input.IndexOfAny(charsToCheck) == -1;
 
             // A rooted path or a bracket-free string that did not exist as a file is reported as a
-            // missing file; only strings with one of those characters go on to content sniffing.
-            // Non-short-circuit | evaluates both sides, which has no effect here.
-            if (Path.IsPathRooted(input) | invalidChars)
+            // missing file, unless it is a URL; only URLs and strings with one of those characters
+            // go on to content sniffing. Non-short-circuit | evaluates both sides, which has no effect here.
+            if ((Path.IsPathRooted(input) | invalidChars) && !input.Trim().StartsWith("http"))
                 throw new FileNotFoundException("The specified path '" + input + "' could not be found");
 
             if (input.Length > 0)
@@ -288,6 +288,8 @@ namespace Mars.Common.Data
                     return GeoPackageDataProvider.Import(pathName, inputConfiguration);
                 case ".gml":
                     return GmlDataProvider.Import(pathName, inputConfiguration);
+                case ".gz":
+                    return GzipDataProvider.Import(pathName, inputConfiguration);
                 default:
                     throw new ArgumentException("The content associated to source '" + pathName + "' does not exists or not given.");
             }

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Mars.Common.Collections.Graph;
 using Mars.Common.Data;
 using Mars.Common.IO.Exceptions;
 using Mars.Interfaces.Data;
@@ -131,6 +132,53 @@ namespace Mars.Tests.Common
 		}
 
 		[Fact]
+		public void ImportsUnnamedGzipOfAnyFormatAndRejectsJunk()
+		{
+			var packed = new MemoryStream();
+			using (var zip = new GZipStream(packed, CompressionMode.Compress, true))
+				zip.Write(File.ReadAllBytes(Data("points.geojson")));
+			packed.Position = 0;
+
+			AssertPoints(DomainDataImporter.Import(packed));
+			var junk = new MemoryStream(Enumerable.Range(0, 64).Select(i => (byte) (i * 37 + 5)).ToArray());
+			var error = Assert.Throws<ArgumentException>(() => DomainDataImporter.Import(junk).ToList());
+			Assert.Contains("valid file extension", error.Message);
+		}
+
+		[Fact]
+		public void ImportsGzipFileByPath()
+		{
+			var path = Path.Combine(_temp, "points.csv.gz");
+			using (var file = File.Create(path))
+			using (var zip = new GZipStream(file, CompressionMode.Compress))
+				zip.Write(File.ReadAllBytes(Data("points.csv")));
+
+			AssertPoints(DomainDataImporter.Import(path, Config));
+		}
+
+		[Fact]
+		public void ImportsDataTableWithItsConfiguration()
+		{
+			var table = new DataTable();
+			table.Columns.Add("name");
+			table.Columns.Add("x", typeof(double));
+			table.Columns.Add("y", typeof(double));
+			table.Rows.Add("a", 1, 2);
+			table.Rows.Add("b", 3, 4);
+
+			AssertPoints(DomainDataImporter.Import(table, Config));
+
+			var records = new DataTable();
+			foreach (var column in new[] { "_id", "_kind", "_sourceId", "_targetId" })
+				records.Columns.Add(column);
+			records.Rows.Add("1", "node", null, null);
+			records.Rows.Add("2", "node", null, null);
+			records.Rows.Add("e1", "edge", "1", "2");
+			var graph = new SpatialGraph(new[] { new Input { Value = records, InputConfiguration = new InputConfiguration() } });
+			Assert.Equal((2, 1), (graph.NodesMap.Count, graph.Edges.Count));
+		}
+
+		[Fact]
 		public void ImportsDataTableWithItsColumns()
 		{
 			var table = new DataTable();
@@ -185,8 +233,11 @@ namespace Mars.Tests.Common
 			Assert.Equal("POINT (5 6)", geometry.Geometry.AsText());
 		}
 
-		[Fact]
-		public async Task ImportsHttpResourceByItsName()
+		[Theory]
+		[InlineData("uri")]
+		[InlineData("string")]
+		[InlineData("input")]
+		public async Task ImportsHttpResourceByItsName(string form)
 		{
 			var free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
@@ -202,7 +253,14 @@ namespace Mars.Tests.Common
 				context.Response.Close();
 			});
 
-			var records = DomainDataImporter.Import(new Uri($"http://127.0.0.1:{port}/data/points.geojson"));
+			var url = $"http://127.0.0.1:{port}/data/points.csv";
+			var source = form switch
+			{
+				"uri" => new Uri(url),
+				"string" => url,
+				_ => (object) new Input { File = url, InputConfiguration = Config }
+			};
+			var records = DomainDataImporter.Import(source, Config);
 
 			AssertPoints(records);
 			await serve.WaitAsync(TimeSpan.FromSeconds(10));

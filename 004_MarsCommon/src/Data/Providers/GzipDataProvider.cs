@@ -9,14 +9,17 @@ namespace Mars.Common.Data.Providers
     internal class GzipDataProvider : IDataProvider<string>, IDataProvider<Stream>
     {
         /// <summary>
-        /// Decompresses the stream and hands it to the general importer without a file name. The
-        /// source stream is wrapped, not copied.
+        /// Decompresses the stream into memory and hands it to the general importer without a file
+        /// name, so that each provider tried reads it from the start.
         /// </summary>
         public IEnumerable<IDomainData> Import(Stream source, InputConfiguration inputConfiguration = null)
         {
             using var gzipStream =
                 new GZipStream(source, CompressionMode.Decompress);
-            return DomainDataImporter.ImportStream(null, gzipStream, inputConfiguration);
+            var content = new MemoryStream();
+            gzipStream.CopyTo(content);
+            content.Position = 0;
+            return DomainDataImporter.ImportStream(null, content, inputConfiguration);
         }
 
         /// <inheritdoc cref="IDataProvider{TSource}.Import"/>
