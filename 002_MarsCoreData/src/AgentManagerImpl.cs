@@ -60,6 +60,8 @@ namespace Mars.Core.Data
             var mapping = GetMapping(type, out var modelType);
             var data = Read(mapping);
             var amount = GetAgentAmount(mapping);
+            // With no data at all, agents are still created with null data until amount is reached.
+            data = data.DefaultIfEmpty().SelectMany(record => record == null ? Enumerable.Repeat(record, amount) : new[] { record });
 
             // Take applies the configured instance count to the generic path as well.
             return Create<TAgent, TLayer>(dependencies, mapping, modelType, data, assignment).Take(amount);

@@ -77,7 +77,7 @@ namespace Mars.Core.Data.Mapping
                     //Mapping specific constant value (highest layer)
                     if (individualMapping?.Value != null)
                     {
-                        constructorParameters[index] = individualMapping.Value;
+                        constructorParameters[index] = TypeUtils.Value(individualMapping.Value, parameter.ParameterType);
                     }
                     //Mapping input data
                     else if (domainData != null)
@@ -138,7 +138,7 @@ namespace Mars.Core.Data.Mapping
                 }
                 else if (dependencies?.Count > 0) //Mapping agent references
                 {
-                    var dependency = dependencies.FirstOrDefault(modelObject => modelObject.GetType().IsAssignableFrom(parameter.ParameterType));
+                    var dependency = dependencies.FirstOrDefault(modelObject => parameter.ParameterType.IsAssignableFrom(modelObject.GetType()));
                     if (dependency != null)
                     {
                         staticArguments[index] = dependency;
@@ -277,11 +277,11 @@ namespace Mars.Core.Data.Mapping
             IReadOnlyCollection<IModelObject> dependencies,
             out object resolvedValue)
         {
-            // Binds the first non-null dependency whose runtime type is assignable from the
+            // Binds the first non-null dependency whose runtime type is assignable to the
             // referenced type.
             if (propertyType?.TypeReference != null)
             {
-                var dependency = dependencies?.WhereNotNull().FirstOrDefault(modelObject => modelObject.GetType().IsAssignableFrom(propertyType.TypeReference));
+                var dependency = dependencies?.WhereNotNull().FirstOrDefault(modelObject => propertyType.TypeReference.IsAssignableFrom(modelObject.GetType()));
                 if (dependency != null)
                 {
                     resolvedValue = dependency;

@@ -4,6 +4,7 @@ using System.Linq;
 using Mars.Core.Data;
 using Mars.Core.Executor;
 using Mars.Core.Model;
+using Mars.Interfaces;
 using Mars.Interfaces.Data;
 using Xunit;
 
@@ -48,6 +49,29 @@ namespace Mars.Tests.Core
 			Assert.Equal(new[] { "Berta", "Clara", "Dora" }, calves.Select(calf => calf.Name));
 			Assert.Equal(new[] { 3, 2, 4 }, calves.Select(calf => calf.Age));
 			Assert.Empty(_runtimeModel.ExecutionAgentTypeGroups);
+		}
+
+		[Fact]
+		public void SpawnCreatesTheCountWithoutData()
+		{
+			var rams = _manager.Spawn<Ram, FieldLayer>().ToList();
+
+			Assert.Equal(2, rams.Count);
+			Assert.All(rams, ram => Assert.Same(_field, ram.Layer));
+			Assert.Equal(2, _runtimeModel.ExecutionAgentTypeGroups[typeof(Ram)].Count);
+		}
+
+		[Fact]
+		public void CreateMatchesDependenciesByInterfaceAndConvertsConstants()
+		{
+			var herdbook = new Herdbook();
+
+			var ewe = _manager.Create<Ewe>(new List<IModelObject> { herdbook }).First();
+			var ram = _manager.Create<Ram>(new List<IModelObject> { herdbook }).First();
+
+			Assert.Same(herdbook, ewe.Book);
+			Assert.Same(herdbook, ewe.Registry);
+			Assert.Equal(4, ram.Age);
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Mars.Core.Model;
 using Mars.Core.Model.Implementation;
+using Mars.Interfaces;
 using Mars.Interfaces.Agents;
 using Mars.Interfaces.Annotations;
 using Mars.Interfaces.Layers;
@@ -85,6 +86,54 @@ namespace Mars.Tests.Core
 		}
 	}
 
+	/// <summary>Takes its age from a constant mapping; the config gives a count and no file.</summary>
+	public class Ram : IAgent<FieldLayer>
+	{
+		public Ram()
+		{
+		}
+
+		[ActiveConstructor]
+		public Ram(int age) => Age = age;
+
+		public Guid ID { get; set; }
+
+		public int Age { get; }
+
+		public FieldLayer Layer { get; private set; }
+
+		public void Init(FieldLayer layer) => Layer = layer;
+
+		public void Tick()
+		{
+		}
+	}
+
+	public interface IHerdbook : IModelObject
+	{
+	}
+
+	public class Herdbook : IHerdbook
+	{
+	}
+
+	/// <summary>Takes a dependency by its interface, in the constructor and in a property.</summary>
+	public class Ewe : IAgent
+	{
+		public Ewe(IHerdbook book) => Book = book;
+
+		public Guid ID { get; set; }
+
+		public IHerdbook Book { get; }
+
+		[PropertyDescription(Name = "registry")]
+		public IHerdbook Registry { get; set; }
+
+		public void Tick()
+		{
+		}
+	}
+
 	internal static class CoreModel
 	{
 		public const string WeatherMapping = """{"name":"temperature","value":21.5},{"name":"rain","value":3}""";
@@ -97,10 +146,11 @@ namespace Mars.Tests.Core
 			container.AddLayer<WeatherLayer>(typeof(IWeatherLayer));
 			container.AddAgent<Cow, FieldLayer>();
 			container.AddAgent<Calf, FieldLayer>();
+			container.AddAgent<Ram, FieldLayer>();
 			return container;
 		}
 
-		/// <summary>The config: both layers, both agents on the CSV file, and a mapping of no type.</summary>
+		/// <summary>The config: both layers, two agents on the CSV file, one by count, and a mapping of no type.</summary>
 		public static string Config(string weather = WeatherMapping, string field = FieldMapping)
 		{
 			var csv = Path.Combine(AppContext.BaseDirectory, "Data", "core", "cows.csv").Replace('\\', '/');
@@ -114,7 +164,8 @@ namespace Mars.Tests.Core
 				"agents": [
 					{ "name": "Cow", "count": 2, "file": "{{csv}}",
 					  "individual": [ { "name": "name", "field": "label" }, { "name": "herd", "value": "south" } ] },
-					{ "name": "Calf", "file": "{{csv}}", "individual": [ { "name": "name", "field": "label" } ] }
+					{ "name": "Calf", "file": "{{csv}}", "individual": [ { "name": "name", "field": "label" } ] },
+					{ "name": "Ram", "count": 2, "individual": [ { "name": "age", "value": 4 } ] }
 				],
 				"entities": [ { "name": "Ghost" } ]
 			}

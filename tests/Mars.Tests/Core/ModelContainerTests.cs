@@ -18,7 +18,7 @@ namespace Mars.Tests.Core
 			var mappings = container.Match(description, config);
 
 			Assert.Equal("core-test", container.ConfigLoader.SimulationIdentifier);
-			Assert.Equal(4, mappings.Count);
+			Assert.Equal(5, mappings.Count);
 			var weather = description.LayerTypes.Single(type => type.MetaType == typeof(WeatherLayer));
 			Assert.Same(weather, config.LayerMappings[0].Type);
 			Assert.Same(config.LayerMappings[0], weather.Mapping);
