@@ -255,6 +255,10 @@ namespace Mars.Components.Environments.Cartesian
                     continue;
 
                 (var existingEntity, var geo) = keyValuePair.Value;
+                // A ray that only touches the obstacle at its own start point moves away from it.
+                if (geo.Intersection(movementVector).EqualsExact(movementVector.StartPoint))
+                    continue;
+
                 // Tests against the boundary, so a ray that starts and ends inside a polygon
                 // crosses nothing and yields no hit from this step.
                 var existingGeometry = GeometryFactory.GetBoundaryGeometry(geo);

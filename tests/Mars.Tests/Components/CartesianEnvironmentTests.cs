@@ -68,6 +68,21 @@ namespace Mars.Tests.Components
 		}
 
 		[Fact]
+		public void MoveLeavesABlockerItStoppedAgainst()
+		{
+			var runner = new Thing(CollisionKind.Pass);
+			_environment.Insert(runner, At(0, 0));
+			_environment.Insert(new Thing(CollisionKind.Block), Box(10, -1, 12, 1));
+			Assert.Equal(10, _environment.Move(runner, 90, 15).Coordinate.X, 6);
+
+			Assert.Equal(10, _environment.Move(runner, 90, 3).Coordinate.X, 6);
+			var along = _environment.Move(runner, 0, 0.5).Coordinate;
+			Assert.Equal((10, 0.5), (Math.Round(along.X, 6), Math.Round(along.Y, 6)));
+			var away = _environment.Move(runner, 270, 3).Coordinate;
+			Assert.Equal((7, 0.5), (Math.Round(away.X, 6), Math.Round(away.Y, 6)));
+		}
+
+		[Fact]
 		public void MoveIntoARemovingObstacleRemovesTheEntity()
 		{
 			var walker = new Thing(CollisionKind.Pass);
