@@ -96,7 +96,7 @@ namespace Mars.Core.Data.Wrapper
       {
          if (_elements.ContainsKey(key))
          {
-            UpdateCount(true, _elements[key].Geometry);
+            UpdateCount(false, _elements[key].Geometry);
 
             _elements.Remove(key);
 
@@ -113,7 +113,7 @@ namespace Mars.Core.Data.Wrapper
       {
          if (!(geometry is Point) && !(geometry is MultiPoint))
          {
-            _nonPointGeometriesCount = (addNotRemove ? 1 : -1);
+            _nonPointGeometriesCount += (addNotRemove ? 1 : -1);
          }
       }
 
@@ -175,8 +175,14 @@ namespace Mars.Core.Data.Wrapper
          // Base insertion runs before the write lock is taken, so only this wrapper's own
          // collections are guarded by it.
          _lock.EnterWriteLock();
-         InsertInternal(key, data);
-         _lock.ExitWriteLock();
+         try
+         {
+            InsertInternal(key, data);
+         }
+         finally
+         {
+            _lock.ExitWriteLock();
+         }
       }
       public override void Remove(int key)
       {
@@ -204,6 +210,7 @@ namespace Mars.Core.Data.Wrapper
          {
             _lock.EnterWriteLock();
             _elements.Clear();
+            _nonPointGeometriesCount = 0;
             // Dropping the graph and setting the flag makes the next query build a fresh,
             // empty-based index.
             _graph = null;

@@ -104,5 +104,30 @@ namespace Mars.Tests.Core.Wrapper
 	public class KnnGraphWrapperTests : SpatialWrapperTests
 	{
 		protected override AbstractOperationWrapper Create() => new KnnGraphWrapper();
+
+		/// <summary>From (0, 60), 1 at (1, 60) is 55.6 km away and 2 at (0, 60.7) 77.8 km, but nearer in degrees.</summary>
+		[Fact]
+		public void RanksPointsByMetresOnceNoPolygonIsLeftAndSurvivesARefusedInsert()
+		{
+			var wrapper = (KnnGraphWrapper)Wrapper;
+			void InsertPair()
+			{
+				wrapper.Insert(1, new GeometryData(1, new Point(1, 60)));
+				wrapper.Insert(2, new GeometryData(2, new Point(0, 60.7)));
+			}
+
+			InsertPair();
+			wrapper.Insert(3, new GeometryData(3, Box(5, 5, 6, 6)));
+			wrapper.Remove(3);
+			Assert.Equal(new[] { 1 }, wrapper.Nearest(At(0, 60), 1));
+			wrapper.Insert(3, new GeometryData(3, Box(5, 5, 6, 6)));
+			wrapper.Clear();
+			InsertPair();
+			Assert.Equal(new[] { 1 }, wrapper.Nearest(At(0, 60), 1));
+
+			Assert.Throws<ArgumentException>(() => wrapper.Insert(1, new GeometryData(1, new Point(1, 60))));
+			Assert.True(wrapper.Contains(1));
+			Assert.Equal(new[] { 1 }, wrapper.Nearest(At(0, 60), 1));
+		}
 	}
 }
