@@ -195,11 +195,8 @@ namespace Mars.Core.Data.Wrapper
                 if (_typeElement != null)
                 {
                     // Mapped properties become extra columns (quoted, lower case as unquoted names
-                    // are folded, with the SQL type of their values), except the fixed key, is_ring
-                    // and geom columns and any geometry or position properties, which are held in geom.
-                    var extraProperties = _typeElement.Properties.Where(type =>
-                        type.Value.IsMappingProperty && type.Key != "key" && type.Key != "is_ring" && type.Key != "geom" &&
-                        !type.Value.IsGeometry && !type.Value.IsPosition).ToList();
+                    // are folded, with the SQL type of their values).
+                    var extraProperties = ExtraProperties;
                     command.CommandText += $@"CREATE TABLE {fullQualifiedTableSource} (
                 key integer PRIMARY KEY, 
                 is_ring boolean, 
@@ -222,6 +219,15 @@ namespace Mars.Core.Data.Wrapper
             }
         }
         
+        /// <summary>
+        /// The mapped properties of the type, except the fixed key, is_ring and geom columns and any
+        /// geometry or position properties, which are held in geom.
+        /// </summary>
+        private List<KeyValuePair<string, PropertyType>> ExtraProperties =>
+            _typeElement?.Properties.Where(type =>
+                type.Value.IsMappingProperty && type.Key != "key" && type.Key != "is_ring" && type.Key != "geom" &&
+                !type.Value.IsGeometry && !type.Value.IsPosition).ToList() ?? new List<KeyValuePair<string, PropertyType>>();
+
         private static string SqlType(Type type) => Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) switch
         {
             TypeCode.Boolean => "boolean",
@@ -261,6 +267,23 @@ namespace Mars.Core.Data.Wrapper
                         throw new ArgumentException($"The key '{key}' was already inserted");
                     }
                 }
+
+                // The record's attribute values, found by property name, fill the property columns.
+                var record = (data as IStructuredData)?.Data ?? new Dictionary<string, object>();
+                var attributes = ExtraProperties.Select(property => (Column: property.Key.ToLowerInvariant(),
+                        Value: record.FirstOrDefault(pair => string.Equals(pair.Key, property.Key, StringComparison.OrdinalIgnoreCase))
+                            .Value?.Value(property.Value.TypeReference)))
+                    .Where(attribute => attribute.Value != null).ToList();
+                if (attributes.Count > 0)
+                {
+                    using var update = new NpgsqlCommand($"UPDATE {_sourceTable} SET " +
+                        string.Join(", ", attributes.Select((attribute, index) => $"\"{attribute.Column}\" = @a{index}")) +
+                        " WHERE key = @k", Connection);
+                    update.Parameters.AddWithValue("k", key);
+                    for (var index = 0; index < attributes.Count; index++)
+                        update.Parameters.AddWithValue("a" + index, attributes[index].Value);
+                    update.ExecuteNonQuery();
+                }
             }
         }
         
@@ -296,6 +319,8 @@ namespace Mars.Core.Data.Wrapper
             // CASCADE also drops objects that depend on the table, such as the spatial index.
             command.CommandText = $"DROP TABLE IF EXISTS {_sourceTable} CASCADE;";
             command.ExecuteNonQuery();
+            // The next use sets the table up again.
+            _schemaSetupFinished = false;
         }
 
         public override IEnumerable<IDomainData> ScanGeometries()

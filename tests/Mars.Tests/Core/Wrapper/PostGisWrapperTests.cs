@@ -33,6 +33,12 @@ namespace Mars.Tests.Core.Wrapper
 			public Guid ID { get; set; }
 		}
 
+		private class Tree
+		{
+			public string Kind { get; set; }
+			public int Height { get; set; }
+		}
+
 		private static readonly PostgresOptions Options = new()
 			{ Host = "127.0.0.1", Port = 5432, HostUserName = "postgres", HostPassword = "postgres" };
 
@@ -81,6 +87,35 @@ namespace Mars.Tests.Core.Wrapper
 			Assert.Empty(wrapper.ScanKeys());
 			Assert.Equal("key integer, is_ring boolean, geom USER-DEFINED, " +
 			             "name text, age integer, weight double precision, alive boolean", Columns("cow"));
+		}
+
+		[Fact]
+		public void ReadKeysSelectsByStoredAttributesAndClearLeavesAUsableTable()
+		{
+			using var wrapper = new PostGisWrapper(Options, _run, new EntityType(typeof(Tree)));
+			var trees = new[] { ("oak", 20), ("oak", 15), ("pine", 20), ("lake", 0), ("oak", 20), ("birch", 20), ("pine", 12) }
+				.Select((tree, index) => new VectorStructuredData
+				{
+					Geometry = new Point(10, 50 + index),
+					Data = new Dictionary<string, object> { ["kind"] = tree.Item1, ["height"] = tree.Item2 }
+				}).ToList();
+			for (var key = 0; key < trees.Count; key++) wrapper.Insert(key, trees[key]);
+			var selections = new ISelection[]
+			{
+				new ConjunctiveWhere { Conditions = new Condition[]
+					{ new EqualityCondition { Attribute = "kind", Value = "oak" }, new EqualityCondition { Attribute = "height", Value = 20 } } },
+				new DisjunctiveWhere { Conditions = new Condition[]
+					{ new EqualityCondition { Attribute = "kind", Value = "pine" }, new EqualityCondition { Attribute = "kind", Value = "lake" } } }
+			};
+
+			Assert.Equal(new[] { 0, 4 }, wrapper.ReadKeys(new Query { SelectionClause = selections[0] }).OrderBy(key => key));
+			foreach (var selection in selections)
+				Assert.Equal(Enumerable.Range(0, trees.Count).Where(key => selection.Evaluate(trees[key].Data)),
+					wrapper.ReadKeys(new Query { SelectionClause = selection }).OrderBy(key => key));
+
+			wrapper.Clear();
+			wrapper.Insert(9, trees[0]);
+			Assert.Equal(new[] { 9 }, wrapper.ScanKeys());
 		}
 
 		public override void Dispose()
