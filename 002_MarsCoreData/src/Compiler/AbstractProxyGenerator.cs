@@ -109,7 +109,7 @@ namespace Mars.Core.Data.Compiler
 
         protected static string GetOutputPropertyArray(TypeElement config)
         {
-            return "new object[] {" + string.Join(", ", config.OutputProperties.OrderBy(type => type.Name)
+            return "new object[] {" + string.Join(", ", config.OutputProperties.Where(type => !type.Ignore).OrderBy(type => type.Name)
                 .Select(type =>
                 {
                     var s = type.IsStatic
@@ -257,7 +257,7 @@ namespace Mars.Core.Data.Compiler
         {
             string outputString = "new System.Collections.Generic.Dictionary<string, object> {";
 
-            foreach (var property in config.OutputProperties.OrderBy(type => type.Name)) {
+            foreach (var property in config.OutputProperties.Where(type => !type.Ignore).OrderBy(type => type.Name)) {
                 if (property.TypeReference.IsEnum) {
                     // Enums are stored by name, matching the form used in GetDocumentAssignment.
                     outputString += "{ \"" + property.Name + "\", " + property.Name + ".ToString()},";

@@ -61,9 +61,11 @@ namespace Mars.Core.Data.Wrapper.Document
 
 		private void WriteEntityKeyFrames(IEnumerable<DataFrame> results)
 		{
-			// The returned task is not awaited, so the write may still be running when
-			// SaveSnapshot returns, and its errors are not seen here.
-			FrameCollection.InsertManyAsync(results, InsertionOptions);
+			// The write finishes before SaveSnapshot returns, and its errors reach the caller. A
+			// tick without frames writes nothing, because the driver refuses an empty batch.
+			var frames = results.ToList();
+			if (frames.Count > 0)
+				FrameCollection.InsertMany(frames, InsertionOptions);
 		}
 
 		public override void Dispose()

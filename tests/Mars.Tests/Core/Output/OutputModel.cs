@@ -34,6 +34,9 @@ namespace Mars.Tests.Core.Output
 
 		public Wool Wool { get; set; } = Wool.Coarse;
 
+		[PropertyDescription(Ignore = true)]
+		public string Secret { get; set; } = "hidden";
+
 		public Position Position { get; set; }
 
 		public void Init(FieldLayer layer)

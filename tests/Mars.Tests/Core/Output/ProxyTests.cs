@@ -66,6 +66,21 @@ namespace Mars.Tests.Core.Output
 		}
 
 		[Fact]
+		public void AnIgnoredPropertyReachesNoOutputForm()
+		{
+			var run = new OutputRun();
+			var sheep = run.Sheep[1];
+			var proxy = run.ProxyOf(sheep);
+			sheep.Weight = 390;
+
+			Assert.Null(JObject.Parse(proxy.SerializeToJson())["Secret"]);
+			Assert.DoesNotContain(proxy.SerializeProperties(), property => property.Item1 == "Secret");
+			Assert.False(proxy.SerializeToDocument().Contains("Secret"));
+			Assert.Equal(new object[] { 2, "Clara", 390.0, Wool.Coarse }, proxy.SerializeToFrame().Values);
+			Assert.DoesNotContain("hidden", MessagePackSerializer.Deserialize<object[]>(proxy.Serialize()));
+		}
+
+		[Fact]
 		public void EachRegisteredAgentKeepsOneProxy()
 		{
 			var run = new OutputRun();

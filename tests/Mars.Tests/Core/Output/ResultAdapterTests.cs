@@ -44,23 +44,31 @@ namespace Mars.Tests.Core.Output
 		}
 
 		[Fact]
-		public void MongoDbOutputWritesAFramePerAgent()
+		public void MongoDbOutputHasStoredEveryFrameWhenTearDownReturns()
 		{
-			var run = new OutputRun(sheep: """, "output": "mongodb" """, globals: Servers);
-			using var adapter = Start(run);
-			run.Context.CurrentTick = 1;
-			adapter.WriteResults(1);
-
-			// The wrapper does not wait for its insert, so the frames are polled for.
+			var run = new OutputRun(sheep: """, "output": "mongodb", "outputFrequency": 2 """,
+				globals: """ "mongoOptions": { "host": "localhost" } """);
+			// The reader is connected before the output, which names the server differently and so
+			// has to connect a cluster of its own first.
 			using var connection = new MongoConnection(new MongoOptions { Host = "127.0.0.1" });
-			var frames = Poll(() => connection.GetCollection<BsonDocument>(run.Loader.SimulationIdentifier + "-kf")
-				.Find(FilterDefinition<BsonDocument>.Empty).ToList(), list => list.Count >= 3);
+			var collection = connection.GetCollection<BsonDocument>(run.Loader.SimulationIdentifier + "-kf");
+			Assert.Empty(collection.Find(FilterDefinition<BsonDocument>.Empty).ToList());
 
+			using var adapter = Start(run);
+			for (var tick = 1; tick <= 4; tick++)
+			{
+				run.Context.CurrentTick = tick;
+				adapter.WriteResults(tick);
+			}
+			adapter.TearDown();
+
+			var frames = collection.Find(FilterDefinition<BsonDocument>.Empty).ToList();
+			Assert.Equal(6, frames.Count);
+			Assert.Equal(new[] { 2L, 4L }, frames.Select(frame => frame["tick"].ToInt64()).Distinct().Order());
 			Assert.Equal(run.Sheep.Select(sheep => sheep.ID.ToString()).OrderBy(id => id),
-				frames.Select(frame => frame["agentId"].AsString).OrderBy(id => id));
-			var berta = frames.Single(frame => frame["agentId"] == run.Sheep[0].ID.ToString());
+				frames.Where(frame => frame["tick"] == 2).Select(frame => frame["agentId"].AsString).OrderBy(id => id));
+			var berta = frames.First(frame => frame["agentId"] == run.Sheep[0].ID.ToString());
 			Assert.Equal("Sheep", berta["type"].AsString);
-			Assert.Equal(1, berta["tick"].ToInt64());
 			Assert.Equal(new BsonArray { 10.0, 53.5 }, berta["position"]);
 			Assert.Contains((BsonValue)"Berta", berta["values"].AsBsonArray);
 		}
