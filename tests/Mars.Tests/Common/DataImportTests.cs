@@ -115,6 +115,7 @@ namespace Mars.Tests.Common
 		[InlineData("points.geojson", null, false)]
 		[InlineData("points.xml", null, false)]
 		[InlineData("points.csv", null, true)]
+		[InlineData("points.geojson", null, true)]
 		public void ImportsStream(string file, string name, bool gzip)
 		{
 			var stream = new MemoryStream(File.ReadAllBytes(Data(file)));
@@ -132,14 +133,8 @@ namespace Mars.Tests.Common
 		}
 
 		[Fact]
-		public void ImportsUnnamedGzipOfAnyFormatAndRejectsJunk()
+		public void RejectsUnnamedJunkStream()
 		{
-			var packed = new MemoryStream();
-			using (var zip = new GZipStream(packed, CompressionMode.Compress, true))
-				zip.Write(File.ReadAllBytes(Data("points.geojson")));
-			packed.Position = 0;
-
-			AssertPoints(DomainDataImporter.Import(packed));
 			var junk = new MemoryStream(Enumerable.Range(0, 64).Select(i => (byte) (i * 37 + 5)).ToArray());
 			var error = Assert.Throws<ArgumentException>(() => DomainDataImporter.Import(junk).ToList());
 			Assert.Contains("valid file extension", error.Message);

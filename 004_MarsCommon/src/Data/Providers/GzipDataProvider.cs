@@ -16,10 +16,7 @@ namespace Mars.Common.Data.Providers
         {
             using var gzipStream =
                 new GZipStream(source, CompressionMode.Decompress);
-            var content = new MemoryStream();
-            gzipStream.CopyTo(content);
-            content.Position = 0;
-            return DomainDataImporter.ImportStream(null, content, inputConfiguration);
+            return DomainDataImporter.ImportStream(null, new MemoryStream(ProviderUtils.ReadAll(gzipStream)), inputConfiguration);
         }
 
         /// <inheritdoc cref="IDataProvider{TSource}.Import"/>
