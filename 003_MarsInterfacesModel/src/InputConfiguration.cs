@@ -89,8 +89,8 @@ namespace Mars.Interfaces.Model
 			// array throws.
 			set
 			{
-				// A null value throws NullReferenceException here rather than ArgumentException.
-				if (value.Length < 2)
+				// A null value is taken as no point columns.
+				if (value?.Length < 2)
 				{
 					throw new ArgumentException("When specifying multiple attribute names for a point geometry, at least 2 attributes have to be defined");
 				}

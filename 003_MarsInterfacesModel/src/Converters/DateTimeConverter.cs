@@ -56,8 +56,9 @@ namespace Mars.Interfaces.Model.Converters
                 throw new JsonException($"Unable to parse \"{value}\" as a date.");
             }
 
-            // Non-string tokens, such as numbers, give null rather than an error.
-            return null;
+            // A date the reader has already parsed is taken as it is; other non-string tokens, such
+            // as numbers, give null rather than an error.
+            return reader.Value as DateTime?;
         }
     }
 }

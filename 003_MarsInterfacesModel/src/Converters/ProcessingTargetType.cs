@@ -42,7 +42,7 @@ namespace Mars.Interfaces.Model.Converters
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (value is ProcessingTargetType type)
+            if (value is Mars.Interfaces.Model.ProcessingTargetType type)
             {
                 string outputTypeString = type.ToString().ToLower();
                 serializer.Serialize(writer, outputTypeString);
@@ -97,7 +97,7 @@ namespace Mars.Interfaces.Model.Converters
 
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(OutputTargetType);
+            return objectType == typeof(Mars.Interfaces.Model.ProcessingTargetType);
         }
     }
 }

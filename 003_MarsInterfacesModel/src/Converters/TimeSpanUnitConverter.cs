@@ -79,7 +79,7 @@ namespace Mars.Interfaces.Model.Converters
 
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(OutputTargetType);
+            return objectType == typeof(TimeSpanUnit);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using Mars.Interfaces.Environments;
 using Mars.Interfaces.Model;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Mars.Tests.Interfaces
@@ -80,9 +81,25 @@ namespace Mars.Tests.Interfaces
 		}
 
 		[Fact]
-		public void PointColumnNamesNeedTwoNames()
+		public void PointColumnNamesNeedTwoNamesOrNone()
 		{
 			Assert.Throws<ArgumentException>(() => new InputConfiguration { PointColumnNames = new[] { "x" } });
+			var copy = JsonConvert.DeserializeObject<InputConfiguration>(JsonConvert.SerializeObject(new InputConfiguration()));
+			Assert.Null(copy.PointColumnNames);
+		}
+
+		[Fact]
+		public void ConvertersReadWhatTheyClaimUnderDefaultSettings()
+		{
+			var settings = new JsonSerializerSettings
+				{ Converters = { new Mars.Interfaces.Model.Converters.ProcessingTargetType(), new Mars.Interfaces.Model.Converters.TimeSpanUnitConverter() } };
+
+			Assert.Equal(ProcessingTargetType.PostGis, JsonConvert.DeserializeObject<ProcessingTargetType>("\"postgres\"", settings));
+			Assert.Equal(TimeSpanUnit.Months, JsonConvert.DeserializeObject<TimeSpanUnit>("\"M\"", settings));
+			var processing = JsonConvert.SerializeObject(new Processing { Kind = ProcessingTargetType.KnnGraph });
+			Assert.Equal(ProcessingTargetType.KnnGraph, JsonConvert.DeserializeObject<Processing>(processing).Kind);
+			var globals = JsonConvert.DeserializeObject<Globals>("{ \"startPoint\": \"2020-01-01T08:00:00\" }");
+			Assert.Equal(new DateTime(2020, 1, 1, 8, 0, 0), globals.StartPoint);
 		}
 	}
 }
