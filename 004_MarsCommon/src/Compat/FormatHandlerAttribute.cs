@@ -57,29 +57,34 @@ namespace Mars.Common.Compat
         public static TInterface GetHandler<TInterface, TAttribute>(string fileExtension, Dictionary<string, Type> handlerTypes, Dictionary<string, TInterface> cache) 
             where TInterface : class where TAttribute : FormatHandlerAttribute
         {
-            // read from cache
-            if (cache.TryGetValue(fileExtension, out var instance))
+            // Handlers may be requested from parallel imports, so the cache and the handler types
+            // are read and written under the lock that also guards their filling.
+            lock (handlerTypes)
             {
-                // The cache key is used exactly as passed, so "shp" and "SHP" are cached
-                // separately.
+                // read from cache
+                if (cache.TryGetValue(fileExtension, out var instance))
+                {
+                    // The cache key is used exactly as passed, so "shp" and "SHP" are cached
+                    // separately.
+                    return instance;
+                }
+
+                // The assemblies are scanned only when the extension is unknown. An extension that has
+                // no handler triggers a full rescan on every call.
+                if (!handlerTypes.ContainsKey(fileExtension))
+                    PopulateDictionaryWithHandlersFromAllAssemblies<TInterface, TAttribute>(handlerTypes);
+
+                // the following returns null if the extension didn't exist
+                if (handlerTypes.TryGetValue(fileExtension, out var handlerType) && handlerType != null)
+                {
+                    // Each extension gets a single instance, created once and reused. The handler type
+                    // needs a public parameterless constructor.
+                    cache[fileExtension] = instance = (TInterface) Activator.CreateInstance(handlerType);
+                }
+
+                // This returns null when no handler type is registered for the extension.
                 return instance;
             }
-
-            // The assemblies are scanned only when the extension is unknown. An extension that has
-            // no handler triggers a full rescan on every call.
-            if (!handlerTypes.ContainsKey(fileExtension))
-                PopulateDictionaryWithHandlersFromAllAssemblies<TInterface, TAttribute>(handlerTypes);
-
-            // the following returns null if the extension didn't exist
-            if (handlerTypes.TryGetValue(fileExtension, out var handlerType) && handlerType != null)
-            {
-                // Each extension gets a single instance, created once and reused. The handler type
-                // needs a public parameterless constructor.
-                cache[fileExtension] = instance = (TInterface) Activator.CreateInstance(handlerType);
-            }
-
-            // This returns null when no handler type is registered for the extension.
-            return instance;
         }
 
         /// <summary> Searches for all attributed handlers. </summary>

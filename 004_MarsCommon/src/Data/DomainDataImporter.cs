@@ -260,12 +260,11 @@ namespace Mars.Common.Data
         }
 
         /// <summary>
-        /// Extension match is case sensitive here, so ".JSON" is rejected, unlike in ImportStream
-        /// which lowercases first.
+        /// Extension match ignores case, so ".JSON" is read as ".json", as in ImportStream.
         /// </summary>
         private static IEnumerable<IDomainData> ImportFile(string pathName, InputConfiguration inputConfiguration)
         {
-            var extension = Path.GetExtension(pathName);
+            var extension = Path.GetExtension(pathName).ToLower();
             switch (extension)
             {
                 case ".json":
@@ -302,12 +301,14 @@ namespace Mars.Common.Data
                 // Any exception from a provider is ignored and the next one is tried. If all fail,
                 // execution continues below with a null name and ends in the missing-extension
                 // ArgumentException.
+                var start = stream.CanSeek ? stream.Position : 0;
                 foreach (var dataProvider in StreamProvider)
                 {
                     try
                     {
-                        // Each provider reads the same stream; a provider that advanced the
-                        // position before failing leaves the next one reading from there.
+                        // Each provider reads the same stream from where it began, however far
+                        // the one before it read.
+                        if (stream.CanSeek) stream.Position = start;
                         return dataProvider.Import(stream, inputConfiguration);
                     }
                     catch (Exception)

@@ -61,8 +61,10 @@ namespace Mars.Common.Collections.Graph {
                     var nodeCache = (IDictionary<string, NodeData>)input.InputConfiguration.DelegateProcessingContext[(int)ContextKeys.NodeMapping];
                     if (!ImportPoint(feature, input, spatialGraph, finder, nodeCache)) {
                         edgeFeatures.Add(feature);
+                    } else {
+                        // Edge features join the collection in the second pass.
+                        featureCollection.Add(feature);
                     }
-                    featureCollection.Add(feature);
                 }
 
                 foreach (var feature in edgeFeatures) {
