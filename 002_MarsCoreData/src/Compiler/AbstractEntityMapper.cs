@@ -76,8 +76,8 @@ namespace Mars.Core.Data.Compiler
                return false;
            }
 
-           // Throws if the entity is positionable but its position is null.
-           return _positionable != null && box.Contains(_positionable.Position.X, _positionable.Position.Y);
+           // An entity without a position lies in no box.
+           return _positionable?.Position != null && box.Contains(_positionable.Position.X, _positionable.Position.Y);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

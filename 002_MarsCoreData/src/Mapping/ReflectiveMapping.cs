@@ -162,7 +162,8 @@ namespace Mars.Core.Data.Mapping
                             staticArguments[index] = parameter.DefaultValue;
                         }
                     }
-                    else if (constructorParameters[index] == null && parameter.HasDefaultValue)
+                    // Without any mapping MapParameters has no other source, so the default is fixed here.
+                    else if (parameterMapping == null && parameter.HasDefaultValue)
                     {
                         staticArguments[index] = parameter.DefaultValue;
                     }

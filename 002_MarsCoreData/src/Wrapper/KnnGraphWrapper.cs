@@ -43,12 +43,16 @@ namespace Mars.Core.Data.Wrapper
       private KnnGraph<double[], double> Graph
       {
          // The graph is rebuilt lazily, so a run of inserts and removes costs one rebuild at the
-         // next query instead of one per change.
+         // next query instead of one per change. Queries share the read lock, so one of them
+         // rebuilds while the others wait for it.
          get
          {
-            if (_refresh)
+            lock (_elements)
             {
-               RebuildIndex();
+               if (_refresh)
+               {
+                  RebuildIndex();
+               }
             }
 
             return _graph;

@@ -126,10 +126,10 @@ namespace Mars.Core.Data.Wrapper
         {
             using (var checkCommand = _connection.CreateCommand())
             {
-                const string sql = "SELECT EXISTS (SELECT extname FROM pg_extension where extname = 'postgis')";
+                const string sql = "SELECT EXISTS (SELECT name FROM pg_available_extensions where name = 'postgis')";
                 checkCommand.CommandText = sql;
-                // The extension is only created when the catalog query returns true, and when it
-                // returns false setup stops with an exception.
+                // The extension is created when the server offers it, and when it does not setup
+                // stops with an exception.
                 if (checkCommand.ExecuteScalar().Value<bool>())
                 {
                     checkCommand.CommandText = "CREATE EXTENSION IF NOT EXISTS postgis;";
@@ -143,6 +143,8 @@ namespace Mars.Core.Data.Wrapper
                             $"The PostgreSQL database has the 'postgis' plugin, but it could not be activated. " +
                             $"Execute #CREATE EXTENSION postgis' manually.");
                     }
+                    // The connection learns the geometry types of an extension created just now.
+                    _connection.ReloadTypes();
                     return true;
                 }
                 return false;

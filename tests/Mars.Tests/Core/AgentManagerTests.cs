@@ -75,6 +75,12 @@ namespace Mars.Tests.Core
 		}
 
 		[Fact]
+		public void CreateWithoutMappingTakesTheDeclaredDefault()
+		{
+			Assert.Equal(1, _manager.Create<Lamb>().First().Age);
+		}
+
+		[Fact]
 		public void CreateThrowsForAMissingRequiredInput()
 		{
 			var record = new VectorStructuredData { Data = new Dictionary<string, object> { ["label"] = "Erna" } };

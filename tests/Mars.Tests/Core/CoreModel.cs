@@ -134,6 +134,20 @@ namespace Mars.Tests.Core
 		}
 	}
 
+	/// <summary>Has no mapping in the config; its age falls back to the declared default.</summary>
+	public class Lamb : IAgent
+	{
+		public Lamb(int age = 1) => Age = age;
+
+		public Guid ID { get; set; }
+
+		public int Age { get; }
+
+		public void Tick()
+		{
+		}
+	}
+
 	internal static class CoreModel
 	{
 		public const string WeatherMapping = """{"name":"temperature","value":21.5},{"name":"rain","value":3}""";

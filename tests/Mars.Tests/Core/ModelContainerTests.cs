@@ -51,6 +51,7 @@ namespace Mars.Tests.Core
 		{
 			var container = CoreModel.NewContainer();
 			container.CreateModel(container.ModelDescription, CoreModel.Config());
+			Assert.Empty(container.Layers);
 
 			var built = container.Resolve(container.ModelDescription);
 

@@ -113,28 +113,24 @@ namespace Mars.Core.Data.Wrapper.Document
 
         public static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonPolygon(Polygon polygon)
         {
-            // Every coordinate the polygon enumerates goes into a single exterior ring; no holes
-            // are passed to the GeoJSON polygon.
-            var positions = polygon.CoordinateEnumerable()
+            // The shell becomes the exterior ring and each interior ring a hole.
+            var positions = polygon.ExteriorRing.CoordinateEnumerable()
                 .Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)).ToArray();
 
             var coordinates = GeoJson.LinearRingCoordinates(positions);
 
             return new GeoJsonPolygon<GeoJson2DCoordinates>(
                 new GeoJsonPolygonCoordinates<GeoJson2DCoordinates>(
-                    exterior: coordinates));
+                    exterior: coordinates, holes: polygon.InteriorRings.Select(ring => GeoJson.LinearRingCoordinates(
+                        ring.Coordinates.Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)).ToArray()))));
         }
 
         private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonMultiPolygon(
             MultiPolygon multiPolygon)
         {
-            // Each member polygon becomes one GeoJSON polygon whose exterior ring holds all of
-            // that polygon's enumerated coordinates.
+            // Each member polygon becomes one GeoJSON polygon with its shell and holes.
             var enumerable = multiPolygon.OfType<Polygon>().Select(geometry =>
-                geometry.CoordinateEnumerable()
-                    .Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y)))
-                .Select(sequence => new GeoJsonPolygonCoordinates<GeoJson2DCoordinates>(
-                    new GeoJsonLinearRingCoordinates<GeoJson2DCoordinates>(sequence)));
+                ((GeoJsonPolygon<GeoJson2DCoordinates>)CreateGeoJsonPolygon(geometry)).Coordinates);
 
             return GeoJson.MultiPolygon(enumerable.ToArray());
         }

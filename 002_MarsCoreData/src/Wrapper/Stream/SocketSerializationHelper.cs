@@ -26,9 +26,9 @@ namespace Mars.Core.Data.Wrapper.Stream
             var raster = (IRasterLayer) logger.Entity;
             rasterExtensions = raster.Extent;
             var values = raster.SerializeValueCells();
-            // The cell size is interpolated with the current culture, unlike the invariant-culture
-            // positions in SerializeEntities.
-            return $"{{\"typeName\":\"{logger.Type.Name.ToString()}\",\"t\":{logger.ProxyKey},\"cellHeight\":{raster.CellHeight},\r\n\"cellWidth\":{raster.CellWidth},\"cellWidth\":{raster.CellWidth},\"cells\":[{string.Join(",", values)}]}}";
+            // The cell size and values are written with the invariant culture, like the positions
+            // in SerializeEntities.
+            return FormattableString.Invariant($"{{\"typeName\":\"{logger.Type.Name.ToString()}\",\"t\":{logger.ProxyKey},\"cellHeight\":{raster.CellHeight},\r\n\"cellWidth\":{raster.CellWidth},\"cellWidth\":{raster.CellWidth},\"cells\":[{string.Join(",", values.Select(value => value.ToString(CultureInfo.InvariantCulture)))}]}}");
 #pragma warning restore 252,253
         }
 
@@ -103,7 +103,7 @@ namespace Mars.Core.Data.Wrapper.Stream
 {{
     ""currentTick"": {currentTicks},
     {(maxTicks.HasValue ? $"\"maxTicks\": {maxTicks.Value}," : "")}
-    {(maxExtent != null ? $"\"worldSize\":{{\"minX\":{maxExtent.MinX},\"minY\":{maxExtent.MinY},\"maxX\":{maxExtent.MaxX},\"maxY\":{maxExtent.MaxY}}}," : "")}
+    {(maxExtent != null ? FormattableString.Invariant($"\"worldSize\":{{\"minX\":{maxExtent.MinX},\"minY\":{maxExtent.MinY},\"maxX\":{maxExtent.MaxX},\"maxY\":{maxExtent.MaxY}}},") : "")}
     ""rasters"":[{string.Join(",", rasterData)}],
     ""vectors"":[{string.Join(",", features)}]
     
@@ -115,7 +115,7 @@ namespace Mars.Core.Data.Wrapper.Stream
 {{
     ""currentTick"": {currentTicks},
     {(maxTicks.HasValue ? $"\"maxTicks\": {maxTicks.Value}," : "")}
-    {(maxExtent != null ? $"\"worldSize\":{{\"minX\":{maxExtent.MinX},\"minY\":{maxExtent.MinY},\"maxX\":{maxExtent.MaxX},\"maxY\":{maxExtent.MaxY}}}," : "")}
+    {(maxExtent != null ? FormattableString.Invariant($"\"worldSize\":{{\"minX\":{maxExtent.MinX},\"minY\":{maxExtent.MinY},\"maxX\":{maxExtent.MaxX},\"maxY\":{maxExtent.MaxY}}},") : "")}
     ""rasters"":[{string.Join(",", rasterData)}]
     
 }}";
@@ -127,10 +127,10 @@ namespace Mars.Core.Data.Wrapper.Stream
 {{
     ""currentTick"": {currentTicks},
     {(maxTicks.HasValue ? $"\"maxTicks\": {maxTicks.Value}," : "")}
-    {(maxExtent != null ? $@"""worldSize"":{{
+    {(maxExtent != null ? FormattableString.Invariant($@"""worldSize"":{{
         ""minX"":{maxExtent.MinX},""minY"":{maxExtent.MinY},
         ""maxX"":{maxExtent.MaxX},""maxY"":{maxExtent.MaxY}
-    }}," : "")}
+    }},") : "")}
     ""vectors"":[{string.Join(",", features)}]
 }}";
             }

@@ -109,9 +109,8 @@ namespace Mars.Core.Data.Wrapper.Stream
 
             var serviceHost = Server.WebSocketServices[fixedPath];
 
-            // Re-registering a path replaces the server service, but Add throws here because the
-            // old key is still in _services.
-            _services.Add(fixedPath, serviceHost.Sessions);
+            // Re-registering a path replaces the server service and its tracked sessions.
+            _services[fixedPath] = serviceHost.Sessions;
             return serviceHost.Sessions;
         }
     }

@@ -48,7 +48,7 @@ namespace Mars.Tests.Core.Output
 		}
 	}
 
-	/// <summary>A raster of 4 x 2 cells of size 1.</summary>
+	/// <summary>A raster of 4 x 2 cells of size 1, with values 0.5 to 4.</summary>
 	public class PastureLayer : IRasterLayer
 	{
 		public BoundingBox Extent => new(Position.CreatePosition(0, 0), Position.CreatePosition(4, 2));
@@ -57,7 +57,7 @@ namespace Mars.Tests.Core.Output
 
 		public double CellHeight => 1;
 
-		public IEnumerable<double> SerializeValueCells() => new double[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+		public IEnumerable<double> SerializeValueCells() => new[] { 0.5, 1, 1.5, 2, 2.5, 3, 3.5, 4 };
 	}
 
 	/// <summary>

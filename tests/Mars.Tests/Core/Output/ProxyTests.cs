@@ -66,6 +66,18 @@ namespace Mars.Tests.Core.Output
 		}
 
 		[Fact]
+		public void OnlyAPositionedAgentLiesInABox()
+		{
+			var run = new OutputRun();
+			var proxy = run.ProxyOf(run.Sheep[0]);
+			var box = new BoundingBox(Position.CreatePosition(0, 0), Position.CreatePosition(20, 60));
+
+			Assert.True(proxy.IsPositionSerializable(box));
+			run.Sheep[0].Position = null;
+			Assert.False(proxy.IsPositionSerializable(box));
+		}
+
+		[Fact]
 		public void AnIgnoredPropertyReachesNoOutputForm()
 		{
 			var run = new OutputRun();

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Mars.Core.Data.Wrapper;
 using Mars.Core.Data.Wrapper.Document;
+using Mars.Core.Data.Wrapper.Stream;
+using Mars.Interfaces.Environments;
 using Mars.Interfaces.Model.Options;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -135,6 +138,37 @@ namespace Mars.Tests.Core.Output
 			visClient.Send("""{"timeToWaitInMilliseconds": -5}""");
 			Assert.Equal(0, Poll(() => options.SendingIntervalInMilliseconds, interval => interval == 0));
 			adapter.TearDown();
+		}
+
+		[Fact]
+		public void LayerMessagesStayJsonUnderACommaCulture()
+		{
+			var run = new OutputRun();
+			var pasture = run.Serializers.LayerLoggers.Single(logger => logger.Entity is PastureLayer);
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var raster = SocketSerializationHelper.SerializeRaster(pasture, out _);
+				var extent = new BoundingBox(Position.CreatePosition(0.5, 0.25), Position.CreatePosition(4.5, 2.75));
+				var message = JObject.Parse(SocketSerializationHelper.SerializeLayerMessage(new[] { raster }, null, extent, 1, 10));
+
+				Assert.Equal(4.5, (double)message["worldSize"]["maxX"]);
+				Assert.Equal(0.5, (double)message["rasters"][0]["cells"][0]);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void ASocketPathRegisteredAgainTakesTheNewHub()
+		{
+			using var writer = new SocketWriter(4567);
+			writer.RegisterSocket<ProgressBroadcastHub>("progress", _ => { });
+
+			Assert.NotNull(writer.RegisterSocket<ProgressBroadcastHub>("/progress", _ => { }));
 		}
 	}
 }

@@ -65,6 +65,15 @@ namespace Mars.Tests.Core.Wrapper
 			var cut = (Polygon)MongoDbGeoJsonFactory.CreateGeometry(withHole);
 			Assert.Equal(1, cut.NumInteriorRings);
 			Assert.Equal(96, cut.Area);
+
+			Polygon Framed(double x) => new(new LinearRing(Ring(x, 0, x + 10, 0, x + 10, 10, x, 10, x, 0)),
+				new[] { new LinearRing(Ring(x + 2, 2, x + 4, 2, x + 4, 4, x + 2, 4, x + 2, 2)) });
+			foreach (var holed in new Geometry[] { Framed(0), new MultiPolygon(new[] { Framed(0), Framed(20) }) })
+			{
+				var back = MongoDbGeoJsonFactory.CreateGeometry(MongoDbGeoJsonFactory.CreateGeoJsonGeometry(holed));
+				Assert.IsType(holed.GetType(), back);
+				Assert.True(holed.EqualsTopologically(back), holed.GeometryType);
+			}
 		}
 
 		[Fact]

@@ -47,11 +47,13 @@ namespace Mars.Tests.Core.Wrapper
 
 		protected override AbstractOperationWrapper Create() => new PostGisWrapper(Options, _run, "shapes");
 
+		private static NpgsqlConnection Connect(string database = null) => new(new NpgsqlConnectionStringBuilder
+			{ Host = Options.Host, Port = Options.Port, Username = Options.HostUserName, Password = Options.HostPassword, Database = database }
+			.ConnectionString);
+
 		private object Sql(string sql, params object[] values)
 		{
-			using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
-				{ Host = Options.Host, Port = Options.Port, Username = Options.HostUserName, Password = Options.HostPassword }
-				.ConnectionString);
+			using var connection = Connect();
 			connection.Open();
 			PostgresMigrationHelper.SetupDatabase(connection, "mars");
 			using var command = new NpgsqlCommand(sql, connection);
@@ -116,6 +118,25 @@ namespace Mars.Tests.Core.Wrapper
 			wrapper.Clear();
 			wrapper.Insert(9, trees[0]);
 			Assert.Equal(new[] { 9 }, wrapper.ScanKeys());
+		}
+
+		[Fact]
+		public void CreatesTheSpatialExtensionInADatabaseWithoutIt()
+		{
+			var database = "bare_" + Guid.NewGuid().ToString("N");
+			Sql($"CREATE DATABASE {database}");
+			try
+			{
+				var connection = Connect(database);
+				connection.Open();
+				using var wrapper = new PostGisWrapper(connection, _run, "shapes");
+				wrapper.Insert(1, new GeometryData(1, new Point(10, 53)));
+				Assert.Equal(new[] { 1 }, wrapper.ScanKeys());
+			}
+			finally
+			{
+				Sql($"DROP DATABASE {database} WITH (FORCE)");
+			}
 		}
 
 		public override void Dispose()

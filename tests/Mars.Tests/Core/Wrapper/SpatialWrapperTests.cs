@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Mars.Core.Data.Wrapper;
 using Mars.Interfaces.Data;
 using NetTopologySuite.Geometries;
@@ -128,6 +129,27 @@ namespace Mars.Tests.Core.Wrapper
 			Assert.Throws<ArgumentException>(() => wrapper.Insert(1, new GeometryData(1, new Point(1, 60))));
 			Assert.True(wrapper.Contains(1));
 			Assert.Equal(new[] { 1 }, wrapper.Nearest(At(0, 60), 1));
+		}
+
+		[Fact]
+		public void ConcurrentQueriesAfterAnInsertAllSearchTheWholeGraph()
+		{
+			var wrapper = (KnnGraphWrapper)Wrapper;
+			for (var key = 0; key < 2500; key++)
+				wrapper.Insert(key, new GeometryData(key, new Point(key % 50 * 0.01, 50 + key / 50 * 0.01)));
+			using var start = new Barrier(8);
+			var found = new int[8];
+			var threads = Enumerable.Range(0, 8).Select(i => new Thread(() =>
+			{
+				start.SignalAndWait();
+				try { found[i] = wrapper.Nearest(At(0.201, 50.201), 1).Single(); }
+				catch (Exception) { found[i] = -1; }
+			})).ToList();
+
+			threads.ForEach(thread => thread.Start());
+			threads.ForEach(thread => thread.Join());
+
+			Assert.All(found, key => Assert.Equal(1020, key));
 		}
 	}
 }

@@ -359,10 +359,9 @@ namespace Mars.Core.Model.Implementation
         {
             get
             {
-                // The dictionary is built once and cached; a later Resolve does not refresh it.
+                // The dictionary is built once and cached until the next Resolve.
                 if (_layers != null) return _layers;
-                // Before Resolve the result is an empty dictionary, which is also cached, so
-                // reading Layers before Resolve hides the resolved layers later.
+                // Before Resolve the result is an empty dictionary, which Resolve drops again.
                 return _layers = _layerContainer == null ? new Dictionary<Type, ILayer>() : GetLayerDictionary();
             }
         }
@@ -377,8 +376,9 @@ namespace Mars.Core.Model.Implementation
             if (modelDescription == null) throw new ArgumentNullException(nameof(modelDescription));
 
             Logger.LogInfo($"Build the model structure from description for {modelDescription.LayerTypes.Count} layer types");
-            // Each call replaces the held container.
+            // Each call replaces the held container and drops the cached layer dictionary.
             _layerContainer = ModelBuilder.Build(modelDescription);
+            _layers = null;
 
             // The null-conditional comparisons are false when the builder returns null, so no
             // message is logged in that case.
