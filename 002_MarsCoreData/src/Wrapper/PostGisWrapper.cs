@@ -317,7 +317,7 @@ namespace Mars.Core.Data.Wrapper
             {
                 return;
             }
-            var command = Connection.CreateCommand();
+            using var command = Connection.CreateCommand();
             // CASCADE also drops objects that depend on the table, such as the spatial index.
             command.CommandText = $"DROP TABLE IF EXISTS {_sourceTable} CASCADE;";
             command.ExecuteNonQuery();
@@ -327,11 +327,13 @@ namespace Mars.Core.Data.Wrapper
 
         public override IEnumerable<IDomainData> ScanGeometries()
         {
-            using (var command  = new NpgsqlCommand($"SELECT key, geom FROM {_sourceTable}", Connection))
+            using (var command  = new NpgsqlCommand($"SELECT key, geom, is_ring FROM {_sourceTable}", Connection))
             using (var reader = command.ExecuteReader(System.Data.CommandBehavior.Default))
                 while(reader.Read())
                 {
-                    yield return new GeometryData(reader.GetInt32(0), (Geometry)reader.GetValue(1));
+                    // A line stored with the ring flag is given back as the ring it was.
+                    var geometry = (Geometry)reader.GetValue(1);
+                    yield return new GeometryData(reader.GetInt32(0), reader.IsDBNull(2) ? geometry : new LinearRing(geometry.Coordinates));
                 } 
         }
 
@@ -348,12 +350,12 @@ namespace Mars.Core.Data.Wrapper
         public override ProcessingTargetType PlatformDescriptor { get; }
 
         /// <summary>
-        /// This uses the raw connection instead of Connection, so it neither opens the connection
-        /// nor prepares the schema.
+        /// This opens the connection and prepares the schema through Connection, as the other
+        /// queries do.
         /// </summary>
         public IEnumerable<int> ReadKeys(Query query)
         {
-            using (var command  = new NpgsqlCommand { Connection = _connection })
+            using (var command  = new NpgsqlCommand { Connection = Connection })
             {
                 var conditions = CompileConditions(query.SelectionClause, command);
                 string sql = !string.IsNullOrEmpty(conditions)
@@ -400,11 +402,13 @@ namespace Mars.Core.Data.Wrapper
             {
                 throw new ArgumentNullException(nameof(data));
             }
-            using var command = new NpgsqlCommand($"UPDATE {_sourceTable} SET geom = @p WHERE key = @k", Connection);
+            using var command = new NpgsqlCommand($"UPDATE {_sourceTable} SET geom = @p, is_ring = @r WHERE key = @k", Connection);
             command.Parameters.AddWithValue("k", key);
             // Data without a geometry sets geom to NULL for that key, and an unknown key updates
-            // no row.
-            command.Parameters.AddWithValue("p", (object)(data as IGeometryData)?.Geometry ?? DBNull.Value);
+            // no row. A ring is written as Insert writes it, as a line with the ring flag.
+            var geometry = (data as IGeometryData)?.Geometry;
+            command.Parameters.AddWithValue("r", geometry is LinearRing ? true : DBNull.Value);
+            command.Parameters.AddWithValue("p", geometry is LinearRing ? new LineString(geometry.Coordinates) : (object)geometry ?? DBNull.Value);
             command.ExecuteNonQuery();
         }
 
@@ -454,12 +458,13 @@ namespace Mars.Core.Data.Wrapper
         }
 
         /// <summary>
-        /// Dispose only drops the reference and the setup flag, and later calls through Connection
-        /// will then fail on the null connection.
+        /// Dispose closes the connection and drops the reference and the setup flag, and later
+        /// calls through Connection will then fail on the null connection.
         /// </summary>
         public override void Dispose()
         {
             _schemaSetupFinished = false;
+            _connection?.Dispose();
             _connection = null;
         }
         
@@ -504,11 +509,10 @@ namespace Mars.Core.Data.Wrapper
 
         private IEnumerable<int> WindowInternal(Position lowerLeft, Position upperRight)
         {
-            // increase the window bounds to perform inclusive queries instead of exclusive ST_CoveredBy
-            lowerLeft.X += -1e-10;
-            lowerLeft.Y += -1e-10;
-            upperRight.X += 1e-10;
-            upperRight.Y += 1e-10;
+            // increase the window bounds to perform inclusive queries instead of exclusive ST_CoveredBy,
+            // on copies, so the caller's positions stay as they are
+            lowerLeft = Position.CreatePosition(lowerLeft.X - 1e-10, lowerLeft.Y - 1e-10);
+            upperRight = Position.CreatePosition(upperRight.X + 1e-10, upperRight.Y + 1e-10);
             // The ring runs counterclockwise from the bottom left and repeats its first coordinate
             // to close, because a polygon shell must be closed.
             var box = new Polygon(

@@ -58,8 +58,8 @@ namespace Mars.Core.Data.Wrapper.Document
                     return CreateGeometryCollection(col);
                 // A line string whose first and last positions are equal is read back as a
                 // LinearRing; this restores rings written by CreateGeoJsonLinearRing. An open line
-                // string of any length stays a plain line string.
-                case GeoJsonLineString<GeoJson2DCoordinates> ls when ls.Coordinates?.Positions?.Count >= 2:
+                // string of any length, and a closed one too short for a ring, stays a plain line string.
+                case GeoJsonLineString<GeoJson2DCoordinates> ls when ls.Coordinates?.Positions?.Count >= 4:
                     if (ls.Coordinates.Positions.First().Equals(ls.Coordinates.Positions.Last()))
                     {
                         return CreateLinearRing(ls);
@@ -68,8 +68,8 @@ namespace Mars.Core.Data.Wrapper.Document
                     {
                         return CreateLineString(ls);
                     }
-                // Catches line strings with fewer than two positions or null coordinates, which
-                // the closed-ring check cannot inspect.
+                // Catches line strings with fewer than four positions or null coordinates, which
+                // cannot be rings.
                 case GeoJsonLineString<GeoJson2DCoordinates> shortLineString:
                     return CreateLineString(shortLineString);
                 case GeoJsonMultiLineString<GeoJson2DCoordinates> mls:

@@ -144,10 +144,11 @@ namespace Mars.Core.Data.Wrapper.Document
 
 			GeoJsonGeometry<GeoJson2DCoordinates> mongoJsonGeometry = MongoDbGeoJsonFactory.CreateGeoJsonGeometry(geometry);
 			FilterDefinition<MongoSpatialObject> filter = Builders<MongoSpatialObject>.Filter.GeoIntersects(o => o.Geometry, mongoJsonGeometry);
-			IAsyncCursor<int> cursor = SpatialCollection.Find(filter)
+			using IAsyncCursor<int> cursor = SpatialCollection.Find(filter)
 				.Project(o => o.Key).ToCursor();
 
-			// Results are streamed batch by batch; the caller's enumeration drives the cursor.
+			// Results are streamed batch by batch; the caller's enumeration drives the cursor, and
+			// ending or leaving it disposes the cursor.
 			while (cursor.MoveNext())
 			{
 				foreach (int key in cursor.Current)
@@ -164,11 +165,9 @@ namespace Mars.Core.Data.Wrapper.Document
 				throw new ArgumentNullException(nameof(upperRight));
 
 			// Widens the box by 1E-10 on each side so geometries lying exactly on the edge still
-			// count as within. This changes the caller's Position objects.
-			lowerLeft.X += -1E-10;
-			lowerLeft.Y += -1E-10;
-			upperRight.X += 1E-10;
-			upperRight.Y += 1E-10;
+			// count as within. The caller's Position objects are left as they are.
+			lowerLeft = Position.CreatePosition(lowerLeft.X - 1E-10, lowerLeft.Y - 1E-10);
+			upperRight = Position.CreatePosition(upperRight.X + 1E-10, upperRight.Y + 1E-10);
 			// Ring order is lower-left, upper-left, upper-right, lower-right and back to
 			// lower-left, so the ring is closed.
 			Geometry boundingBox = new Polygon(new LinearRing(new []
@@ -205,9 +204,14 @@ namespace Mars.Core.Data.Wrapper.Document
 		}
 
 		/// <summary>
-		/// Drops the whole collection, including its index; it is not rebuilt here.
+		/// Drops the whole collection, including its index, and creates the index again.
 		/// </summary>
-		public override void Clear() => _mongoConnection.DropCollection(_runtimeSource);
+		public override void Clear()
+		{
+			_mongoConnection.DropCollection(_runtimeSource);
+			SpatialCollection.Indexes.CreateOne(new CreateIndexModel<MongoSpatialObject>(
+				Builders<MongoSpatialObject>.IndexKeys.Geo2DSphere(o => o.Geometry)));
+		}
 
 		public override IEnumerable<IDomainData> ScanGeometries()
 		{

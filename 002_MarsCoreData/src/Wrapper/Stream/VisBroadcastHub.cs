@@ -62,8 +62,9 @@ namespace Mars.Core.Data.Wrapper.Stream
                 // message commands
                 var obj = ServiceStack.JSON.parse(e.Data) as IDictionary<string, object>;
 
-                // Non-object JSON parses to something other than a dictionary and is ignored.
-                if (obj != null)
+                // Non-object JSON parses to something other than a dictionary and is ignored, as
+                // is an object without the interval.
+                if (obj != null && obj.ContainsKey("timeToWaitInMilliseconds"))
                 {
                     // update timeout/sending waiting type parameter
                     var timeoutValue = TypeUtils.Value<int>(obj["timeToWaitInMilliseconds"]);

@@ -71,6 +71,7 @@ namespace Mars.Tests.Core.Wrapper
 		public void ReadKeysJoinsTheConditions()
 		{
 			var wrapper = (PostGisWrapper)Wrapper;
+			Assert.Empty(wrapper.ReadKeys(new Query()));
 			foreach (var key in new[] { 1, 2, 3 }) wrapper.Insert(key, new GeometryData(key, new Point(10, 50 + key)));
 			Condition Key(int value, bool negated = false) =>
 				new EqualityCondition { Attribute = "key", Value = value, IsNegated = negated };
