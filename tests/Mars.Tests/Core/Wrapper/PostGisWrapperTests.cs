@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Mars.Core.Data.Entities;
 using Mars.Core.Data.Wrapper;
@@ -122,7 +123,7 @@ namespace Mars.Tests.Core.Wrapper
 		}
 
 		[Fact]
-		public void CreatesTheSpatialExtensionInADatabaseWithoutIt()
+		public void CreatesTheSpatialExtensionInADatabaseWithoutItAndClosesTheConnection()
 		{
 			var database = "bare_" + Guid.NewGuid().ToString("N");
 			Sql($"CREATE DATABASE {database}");
@@ -130,9 +131,11 @@ namespace Mars.Tests.Core.Wrapper
 			{
 				var connection = Connect(database);
 				connection.Open();
-				using var wrapper = new PostGisWrapper(connection, _run, "shapes");
+				var wrapper = new PostGisWrapper(connection, _run, "shapes");
 				wrapper.Insert(1, new GeometryData(1, new Point(10, 53)));
 				Assert.Equal(new[] { 1 }, wrapper.ScanKeys());
+				wrapper.Dispose();
+				Assert.Equal(ConnectionState.Closed, connection.State);
 			}
 			finally
 			{
