@@ -9,12 +9,8 @@ namespace Mars.Interfaces.Model
 	/// </summary>
 	public class Processing
 	{
-		/// <summary>
-		/// The converter is named through the Converters namespace because the enum has the same
-		/// simple name.
-		/// </summary>
 		[JsonProperty("kind", NullValueHandling = NullValueHandling.Ignore)]
-		[JsonConverter(typeof(Converters.ProcessingTargetType))]
+		[JsonConverter(typeof(ProcessingTargetConverter))]
 		public ProcessingTargetType Kind { get; set; }
 
 		[JsonProperty("processingConfiguration", NullValueHandling = NullValueHandling.Ignore)]

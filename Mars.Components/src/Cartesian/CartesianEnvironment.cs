@@ -130,16 +130,16 @@ namespace Mars.Components.Environments.Cartesian
             // Casts a movement ray from every vertex of the geometry, so the nearest hit from any
             // vertex governs the whole shape; ordering by distance makes the closest obstacle
             // decide first.
-            var concreteDistance = geometry.Coordinates
+            var hits = geometry.Coordinates
                 .SelectMany(coordinate => IntersectionsWithLineString(entity, coordinate, distance, bearing))
                 .OrderBy(tuple => tuple.Item2);
 
             var meters = distance;
             // The sequence is lazy: the intersection scan runs here, and Remove inside the loop
             // changes _entities while it is still being enumerated.
-            foreach (var (object2, object2Distance) in concreteDistance)
+            foreach (var (obstacle, obstacleDistance) in hits)
             {
-                var collision = object2.HandleCollision(entity) ?? DefaultCollision;
+                var collision = obstacle.HandleCollision(entity) ?? DefaultCollision;
                 if (collision == CollisionKind.Remove)
                 {
                     Remove(entity);
@@ -150,7 +150,7 @@ namespace Mars.Components.Environments.Cartesian
                 {
                     // Stops the move at the first blocking hit, e.g. distance 10 with a blocker 4
                     // away from a vertex translates by 4.
-                    meters = object2Distance;
+                    meters = obstacleDistance;
                     break;
                 }
 
@@ -190,8 +190,7 @@ namespace Mars.Components.Environments.Cartesian
             var geometry = values.Item2;
             // Rotates about the centroid, so the shape turns in place; like Move, the rotated
             // geometry is stored.
-            var center = geometry.Centroid;
-            var rotated = GeometryFactory.RotateGeometry(angle, geometry, center);
+            var rotated = GeometryFactory.RotateGeometry(angle, geometry, geometry.Centroid);
             _entities[entity.ID] = (values.Item1, rotated);
             return rotated;
         }
@@ -218,9 +217,8 @@ namespace Mars.Components.Environments.Cartesian
                 _ => throw new ArgumentException($"Exploration view '{explorationArea.GetType().Name}' is not supported")
             };
 
-            foreach (var keyValuePair in _entities.Values)
+            foreach (var (entity, geometry) in _entities.Values)
             {
-                (var entity, Geometry geometry) = keyValuePair;
                 // Any touch or overlap counts, so an entity only partly inside the view is still
                 // returned.
                 if (geometry.Intersects(intersectionGeometry))
@@ -248,10 +246,8 @@ namespace Mars.Components.Environments.Cartesian
 
             foreach (var keyValuePair in _entities)
             {
-                var id = keyValuePair.Key;
-
                 // Skips the moving entity so its own boundary never counts as an obstacle.
-                if (id == entity.ID)
+                if (keyValuePair.Key == entity.ID)
                     continue;
 
                 (var existingEntity, var geo) = keyValuePair.Value;
@@ -278,10 +274,10 @@ namespace Mars.Components.Environments.Cartesian
                     else if (intersection is MultiPoint multiPoint)
                     {
                         // iterate each point
-                        foreach (var multipoint in multiPoint.Geometries.OfType<Point>())
+                        foreach (var crossing in multiPoint.Geometries.OfType<Point>())
                         {
                             // calculate the distance
-                            var intersectionDistance = _distance.Distance(sourceX, sourceY, multipoint.X, multipoint.Y);
+                            var intersectionDistance = _distance.Distance(sourceX, sourceY, crossing.X, crossing.Y);
                             yield return (existingEntity, intersectionDistance);
                         }
                     }

@@ -23,9 +23,8 @@ namespace Mars.Interfaces.Model.Converters
         public override object ReadJson(JsonReader reader, Type objectType,
             object existingValue, JsonSerializer serializer)
         {
-            object value = reader.Value;
             // A missing value or a non-string token, including a numeric code page, becomes UTF-8.
-            if (!(value is string encodingString))
+            if (!(reader.Value is string encodingString))
             {
                 return Encoding.UTF8;
             }

@@ -38,8 +38,7 @@ namespace Mars.Interfaces.Model.Converters
         {
             if (value is OutputTargetType type)
             {
-                string outputTypeString = type.ToString().ToLower();
-                serializer.Serialize(writer, outputTypeString);
+                serializer.Serialize(writer, type.ToString().ToLower());
                 return;
             }
 

@@ -47,8 +47,7 @@ namespace Mars.Interfaces.Model.Converters
         {
             if (value is SerializationType type)
             {
-                string outputTypeString = type.ToString().ToLower();
-                serializer.Serialize(writer, outputTypeString);
+                serializer.Serialize(writer, type.ToString().ToLower());
                 return;
             }
 

@@ -66,9 +66,9 @@ namespace Mars.Interfaces.Model.Converters
                     return unit;
                 }
 
-                if (TimeSpanUnitsMapping.TryGetValue(value.ToLower(), out TimeSpanUnit exact))
+                if (TimeSpanUnitsMapping.TryGetValue(value.ToLower(), out TimeSpanUnit lowerCaseUnit))
                 {
-                    return exact;
+                    return lowerCaseUnit;
                 }
             }
 

@@ -92,7 +92,7 @@ namespace Mars.Tests.Interfaces
 		public void ConvertersReadWhatTheyClaimUnderDefaultSettings()
 		{
 			var settings = new JsonSerializerSettings
-				{ Converters = { new Mars.Interfaces.Model.Converters.ProcessingTargetType(), new Mars.Interfaces.Model.Converters.TimeSpanUnitConverter() } };
+				{ Converters = { new Mars.Interfaces.Model.Converters.ProcessingTargetConverter(), new Mars.Interfaces.Model.Converters.TimeSpanUnitConverter() } };
 
 			Assert.Equal(ProcessingTargetType.PostGis, JsonConvert.DeserializeObject<ProcessingTargetType>("\"postgres\"", settings));
 			Assert.Equal(TimeSpanUnit.Months, JsonConvert.DeserializeObject<TimeSpanUnit>("\"M\"", settings));

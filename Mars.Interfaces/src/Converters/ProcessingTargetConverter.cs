@@ -8,9 +8,9 @@ namespace Mars.Interfaces.Model.Converters
     /// Maps spatial processing backend aliases to Model.ProcessingTargetType. Null and unknown text
     /// both give null.
     /// </summary>
-    internal class ProcessingTargetType : JsonConverter
+    internal class ProcessingTargetConverter : JsonConverter
     {
-        private static readonly string[] KnnGrapOptionKeys =
+        private static readonly string[] KnnGraphOptionKeys =
         {
             "knn", "knngraph", "knn-graph", "knn_graph"
         };
@@ -42,10 +42,9 @@ namespace Mars.Interfaces.Model.Converters
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (value is Mars.Interfaces.Model.ProcessingTargetType type)
+            if (value is ProcessingTargetType type)
             {
-                string outputTypeString = type.ToString().ToLower();
-                serializer.Serialize(writer, outputTypeString);
+                serializer.Serialize(writer, type.ToString().ToLower());
                 return;
             }
 
@@ -67,29 +66,27 @@ namespace Mars.Interfaces.Model.Converters
             // The lists are checked in this order and the first hit returns.
             if (KdTree.Any(s => Equals(s, value)))
             {
-                // The full namespace is needed because this converter class has the same simple
-                // name as the enum.
-                return Mars.Interfaces.Model.ProcessingTargetType.KdTree;
+                return ProcessingTargetType.KdTree;
             }
 
             if (PersistenceMongoOptionKeys.Any(s => Equals(s, value)))
             {
-                return Mars.Interfaces.Model.ProcessingTargetType.MongoDb;
+                return ProcessingTargetType.MongoDb;
             }
 
-            if (KnnGrapOptionKeys.Any(s => Equals(s, value)))
+            if (KnnGraphOptionKeys.Any(s => Equals(s, value)))
             {
-                return Mars.Interfaces.Model.ProcessingTargetType.KnnGraph;
+                return ProcessingTargetType.KnnGraph;
             }
 
             if (PostGisOptionKey.Any(s => Equals(s, value)))
             {
-                return Mars.Interfaces.Model.ProcessingTargetType.PostGis;
+                return ProcessingTargetType.PostGis;
             }
 
             if (GeoHashOptionKeys.Any(s => Equals(s, value)))
             {
-                return Mars.Interfaces.Model.ProcessingTargetType.GeoHash;
+                return ProcessingTargetType.GeoHash;
             }
 
             return null;
@@ -97,7 +94,7 @@ namespace Mars.Interfaces.Model.Converters
 
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(Mars.Interfaces.Model.ProcessingTargetType);
+            return objectType == typeof(ProcessingTargetType);
         }
     }
 }
