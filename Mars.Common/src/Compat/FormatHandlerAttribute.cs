@@ -101,8 +101,8 @@ namespace Mars.Common.Compat
                 // Matches are collected first and added to the dictionary afterwards, so a failing
                 // assembly leaves no partial entries from its types.
                 var types = new List<Tuple<Type, TAttribute[]>>();
-                var t1 = typeof(TAttribute);
-                var t2 = typeof(TInterface);
+                var attributeType = typeof(TAttribute);
+                var interfaceType = typeof(TInterface);
                 // check for all handlers
                 foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
@@ -111,10 +111,10 @@ namespace Mars.Common.Compat
                     {
                         foreach (var type in assembly.GetTypes())
                         {
-                            var attributes = type.GetCustomAttributes(t1, true);
+                            var attributes = type.GetCustomAttributes(attributeType, true);
                             // A type counts only if it carries the attribute and also implements
                             // TInterface. An attribute on an unrelated class is ignored.
-                            if (attributes.Length <= 0 || !t2.IsAssignableFrom(type)) continue;
+                            if (attributes.Length <= 0 || !interfaceType.IsAssignableFrom(type)) continue;
                             var set = attributes.Cast<TAttribute>().ToArray();
                             types.Add(Tuple.Create(type, set));
                         }
@@ -125,8 +125,8 @@ namespace Mars.Common.Compat
                         // place. Any other exception skips that assembly silently.
                         var exception = e as ReflectionTypeLoadException;
                         if (exception != null)
-                            foreach (var exp in exception.LoaderExceptions)
-                                throw exp;
+                            foreach (var loaderException in exception.LoaderExceptions)
+                                throw loaderException;
                     }
                 }
 

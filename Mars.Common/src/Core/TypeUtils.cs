@@ -40,7 +40,7 @@ namespace Mars.Common.Core
 					: Enum.ToObject(target, Convert.ChangeType(value, Enum.GetUnderlyingType(target), CultureInfo.InvariantCulture));
 			}
 
-			if (target == typeof(Guid)) return Guid.Parse(value.ToString()!);
+			if (target == typeof(Guid)) return Guid.Parse(value.ToString());
 			return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
 		}
 

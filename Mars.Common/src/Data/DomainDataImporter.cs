@@ -100,8 +100,8 @@ namespace Mars.Common.Data
                 case IEnumerable<IDomainData> domainData:
                     return domainData;
 
-                case FeatureCollection featureColleciton:
-                    return LoadData(featureColleciton.AsEnumerable(),inputConfiguration);
+                case FeatureCollection featureCollection:
+                    return LoadData(featureCollection.AsEnumerable(),inputConfiguration);
                 case IEnumerable<IFeature> iFeatures:
                     return LoadData(iFeatures, inputConfiguration);
 
@@ -194,12 +194,12 @@ namespace Mars.Common.Data
 
             // True when the string has none of the control or bracket characters, i.e. it looks
             // like a bare path or name rather than inline JSON, XML or WKT content.
-            bool invalidChars = input.IndexOfAny(charsToCheck) == -1;
+            bool looksLikePath = input.IndexOfAny(charsToCheck) == -1;
 
             // A rooted path or a bracket-free string that did not exist as a file is reported as a
             // missing file, unless it is a URL; only URLs and strings with one of those characters
             // go on to content sniffing. Non-short-circuit | evaluates both sides, which has no effect here.
-            if ((Path.IsPathRooted(input) | invalidChars) && !input.Trim().StartsWith("http"))
+            if ((Path.IsPathRooted(input) | looksLikePath) && !input.Trim().StartsWith("http"))
                 throw new FileNotFoundException("The specified path '" + input + "' could not be found");
 
             if (input.Length > 0)

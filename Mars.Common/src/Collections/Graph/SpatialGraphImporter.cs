@@ -58,8 +58,8 @@ namespace Mars.Common.Collections.Graph {
                 foreach (var feature in DomainDataImporter.Import(input, null)
                                                           .OfType<VectorStructuredData>()) {
                     var finder    = (INodeFinder)feature.InputConfiguration.DelegateProcessingContext[(int)ContextKeys.NodeFinder];
-                    var nodeCache = (IDictionary<string, NodeData>)input.InputConfiguration.DelegateProcessingContext[(int)ContextKeys.NodeMapping];
-                    if (!ImportPoint(feature, input, spatialGraph, finder, nodeCache)) {
+                    var nodeMapping = (IDictionary<string, NodeData>)input.InputConfiguration.DelegateProcessingContext[(int)ContextKeys.NodeMapping];
+                    if (!ImportPoint(feature, input, spatialGraph, finder, nodeMapping)) {
                         edgeFeatures.Add(feature);
                     } else {
                         // Edge features join the collection in the second pass.
@@ -182,7 +182,7 @@ namespace Mars.Common.Collections.Graph {
 
         private static void ImportGeometryEdgeCheckRing(SpatialGraph graph, Input input, INodeFinder nodeFinder,
                                                         Geometry line,
-                                                        IDictionary<string, object> dictionary, int[]? modalities) {
+                                                        IDictionary<string, object> dictionary, int[] modalities) {
 
             // Ring splitting happens only when intersection inference and two-way import are both
             // enabled. A closed ring would otherwise become an edge whose source and target are
@@ -201,7 +201,7 @@ namespace Mars.Common.Collections.Graph {
         private static void ImportGeometryEdgeCheckInferringNodes(SpatialGraph graph, Input input,
                                                                   INodeFinder nodeFinder, Geometry line,
                                                                   IDictionary<string, object> dictionary,
-                                                                  int[]? modalities) {
+                                                                  int[] modalities) {
             if (input.InputConfiguration.InferNodesOnEdgeIntersections &&
                 LineIsIntersecting(input, line, out var splitPoints)) {
                 var geometries = SplitLine(line, splitPoints);
@@ -217,7 +217,7 @@ namespace Mars.Common.Collections.Graph {
         private static void ImportGeometryEdgeCheckCircularConnection(SpatialGraph graph, Input input,
                                                                       INodeFinder nodeFinder, Geometry line,
                                                                       IDictionary<string, object> dictionary,
-                                                                      int[]? modalities) {
+                                                                      int[] modalities) {
             var mode = input.InputConfiguration.NodeIntegrationKind;
             GetOrAddNode(graph, input, nodeFinder, importedNode: false, line.Coordinates[0].X, line.Coordinates[0].Y, mode, null, out var sourceNode);
             GetOrAddNode(graph, input, nodeFinder, importedNode: false, line.Coordinates[line.Coordinates.Length - 1].X, line.Coordinates[line.Coordinates.Length - 1].Y, mode, null, out var targetNode);
@@ -240,7 +240,7 @@ namespace Mars.Common.Collections.Graph {
         }
 
         private static void AddEdgeToGraph(SpatialGraph graph, Input input, Geometry line,
-                                           IDictionary<string, object> dictionary, int[]? modalities,
+                                           IDictionary<string, object> dictionary, int[] modalities,
                                            NodeData sourceNode, NodeData targetNode) {
             var edge = graph.AddEdge(sourceNode, targetNode, dictionary, line, -1, modalities);
 
@@ -264,20 +264,20 @@ namespace Mars.Common.Collections.Graph {
 
         private static bool GetOrAddNode(SpatialGraph graph, Input input, INodeFinder nodeFinder, bool importedNode,
                                          double x, double y,
-                                         NodeIntegrationKind integrationKind, IDictionary<string, object>? data, out NodeData resultNode) {
+                                         NodeIntegrationKind integrationKind, IDictionary<string, object> data, out NodeData resultNode) {
             // With NoHelperNodes, line endpoints never create nodes. They snap to the nearest
             // existing node, and this throws when the graph has no node yet.
             if (!importedNode && input.InputConfiguration.NoHelperNodes) {
-                var nnnode = nodeFinder.Nearest(x, y);
-                if (!nnnode.HasValue) {
+                var nearestKey = nodeFinder.Nearest(x, y);
+                if (!nearestKey.HasValue) {
                     throw new ApplicationException("Imported graph has no nodes and input configuration disallows creation of nodes.");
                 }
-                resultNode = graph.NodesMap![nnnode.Value];
+                resultNode = graph.NodesMap[nearestKey.Value];
                 return true;
             }
             var nodeKey = nodeFinder.Get(x, y);
             if (nodeKey.HasValue) {
-                var node = graph.NodesMap![nodeKey.Value];
+                var node = graph.NodesMap[nodeKey.Value];
                 
                 // A Haversine distance of zero means the exact position is already present, so the
                 // integration mode is not consulted.
@@ -308,20 +308,20 @@ namespace Mars.Common.Collections.Graph {
                 }
             }
 
-            var resultNodeKey = graph.AddNode(x, y, data, true);
-            nodeFinder.Add(resultNodeKey.Key, x, y);
-            AddToNodeTree(input, resultNodeKey);
+            var addedNode = graph.AddNode(x, y, data, true);
+            nodeFinder.Add(addedNode.Key, x, y);
+            AddToNodeTree(input, addedNode);
             var splitGraphOnIntersectingNodes = input.InputConfiguration.InferNodesOnEdgeIntersections;
             var edgeFinder =
                 (QuadTree<KeyValuePair<int, EdgeData>>)input.InputConfiguration
                                                             .DelegateProcessingContext[(int)ContextKeys.EdgeFinder];
             // A new node that lies on an existing edge cuts that edge in two, so the node becomes
             // a real junction.
-            if (splitGraphOnIntersectingNodes && NodeSplitsOtherEdge(resultNodeKey, edgeFinder, out var edgeKey)) {
-                SplitEdge(graph, input, nodeFinder, resultNodeKey, edgeKey);
+            if (splitGraphOnIntersectingNodes && NodeSplitsOtherEdge(addedNode, edgeFinder, out var edgeKey)) {
+                SplitEdge(graph, input, nodeFinder, addedNode, edgeKey);
             }
 
-            resultNode = resultNodeKey;
+            resultNode = addedNode;
             // Returns false whenever a new node was created and true when an existing node was
             // returned. ImportPoint relies on this: a point that created a fresh node is also
             // queued with the edge features, but ImportGeometryEdge turns no Point geometry into
@@ -448,7 +448,7 @@ namespace Mars.Common.Collections.Graph {
 
         private static void SplitEdge(SpatialGraph graph, Input input, INodeFinder nodeFinder, NodeData node,
                                       int edgeKey) {
-            if (!graph.Edges!.TryGetValue(edgeKey, out var edge))
+            if (!graph.Edges.TryGetValue(edgeKey, out var edge))
                 return;
 
             // The old edge is removed from the graph and the edge finder before its parts are
@@ -478,9 +478,9 @@ namespace Mars.Common.Collections.Graph {
             // Only reverse edges flagged as helpers are removed. A separately imported edge
             // running the opposite way stays.
             if (input.InputConfiguration.IsBiDirectedImport &&
-                graph.EdgesMap!.TryGetValue((edge.To, edge.From), out var keys)) {
+                graph.EdgesMap.TryGetValue((edge.To, edge.From), out var keys)) {
                 foreach (var key in keys) {
-                    var revEdge = graph.Edges![key];
+                    var revEdge = graph.Edges[key];
                     if (!revEdge.IsHelperEdge) continue;
                     graph.RemoveEdge(revEdge.Key);
                     edgeTree.Remove(revEdge.ToEnvelope(), new KeyValuePair<int, EdgeData>(key, revEdge));
@@ -494,20 +494,20 @@ namespace Mars.Common.Collections.Graph {
             }
 
             var geometries  = new List<Geometry>();
-            var lines       = new LengthLocationMap(line);
+            var locationMap = new LengthLocationMap(line);
             var extractLine = new ExtractLineByLocation(line);
-            var lil         = new LengthIndexedLine(line);
+            var indexedLine = new LengthIndexedLine(line);
             
             // Split positions are measured as lengths along the line. The start (0) and the full
             // length are always included, and Union drops duplicates, so a split point that
             // projects exactly onto an end adds no zero-length piece. Example: a line of length 10
             // with points projecting to 7 and 4 gives [0, 4, 7, 10] and three pieces: 0–4, 4–7 and
             // 7–10.
-            var              result     = new [] {0, line.Length}.Union(splitPoints.Select(point => lil.Project(point.Coordinate))).OrderBy(d => d).ToList();
-            for (var i = 0; i < result.Count - 1; i++) {
+            var splitLengths = new [] {0, line.Length}.Union(splitPoints.Select(point => indexedLine.Project(point.Coordinate))).OrderBy(d => d).ToList();
+            for (var i = 0; i < splitLengths.Count - 1; i++) {
                 geometries.Add(extractLine.Extract(
-                    lines.GetLocation(result[i]),
-                    lines.GetLocation(result[i + 1])
+                    locationMap.GetLocation(splitLengths[i]),
+                    locationMap.GetLocation(splitLengths[i + 1])
                 ));
             }
             return geometries;
