@@ -47,8 +47,7 @@ namespace Mars.Core.Data
         public IEnumerable<TAgent> Create<TAgent, TLayer>(IEnumerable<IDomainData> data,
             List<IModelObject> dependencies, Action<TAgent> assignment) where TAgent : IAgent<TLayer>, new() where TLayer : ILayer
         {
-            var type = typeof(TAgent);
-            var mapping = GetMapping(type, out var modelType);
+            var mapping = GetMapping(typeof(TAgent), out var modelType);
 
             return Create<TAgent, TLayer>(dependencies, mapping, modelType, data, assignment);
         }
@@ -56,8 +55,7 @@ namespace Mars.Core.Data
         public IEnumerable<TAgent> Create<TAgent, TLayer>(List<IModelObject> dependencies = null, Action<TAgent> assignment = null) where TAgent : IAgent<TLayer>, new()
             where TLayer : ILayer
         {
-            var type = typeof(TAgent);
-            var mapping = GetMapping(type, out var modelType);
+            var mapping = GetMapping(typeof(TAgent), out var modelType);
             var data = Read(mapping);
             var amount = GetAgentAmount(mapping);
             // With no data at all, agents are still created with null data until amount is reached.
@@ -69,8 +67,7 @@ namespace Mars.Core.Data
 
         public IEnumerable<TAgent> Create<TAgent>(List<IModelObject> dependencies = null) where TAgent : IAgent
         {
-            var type = typeof(TAgent);
-            var mapping = GetMapping(type, out var modelType);
+            var mapping = GetMapping(typeof(TAgent), out var modelType);
 
             // Fails before any data is read when the type has no usable constructor.
             var constructor = modelType.ActiveConstructor ??
@@ -143,21 +140,20 @@ namespace Mars.Core.Data
                 ? (TLayer) layer
                 : default;
 
-            var enumerable = Create<TAgent>(dependencies, mapping, modelType, dataObjects);
+            var agents = Create<TAgent>(dependencies, mapping, modelType, dataObjects);
 
             // The assignment runs before Init, so values it sets are already present when the
             // agent binds to its layer.
             return assignment == null ?
                 // ReSharper disable once AccessToModifiedClosure : Far remote case! 
-                enumerable.Do(agent => agent.Init(managingLayer)) :
-                enumerable.Do(assignment).Do(agent => agent.Init(managingLayer));
+                agents.Do(agent => agent.Init(managingLayer)) :
+                agents.Do(assignment).Do(agent => agent.Init(managingLayer));
         }
 
         private IEnumerable<T> Spawn<T>(IEnumerable<T> agents) where T : IAgent
         {
-            // Registration happens lazily as each agent is enumerated; every agent must implement
-            // ITickClient or the cast throws.
-            return agents.Do(agent => _runtimeModel.RegisterAgent(null, (ITickClient) agent));
+            // Registration happens lazily as each agent is enumerated.
+            return agents.Do(agent => _runtimeModel.RegisterAgent(null, agent));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -165,8 +161,7 @@ namespace Mars.Core.Data
         {
             // Only AgentMapping carries an instance count; a missing mapping or count means no
             // limit.
-            var am = (mapping as AgentMapping)?.InstanceCount;
-            return am.HasValue ? am.Value : int.MaxValue;
+            return (mapping as AgentMapping)?.InstanceCount ?? int.MaxValue;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -41,7 +41,7 @@ namespace Mars.Core.Data.Compiler
             //resolve layer name
             if (Type is AgentType agentType && agentType.LayerReference != null)
             {
-                _layerName = ((TypeElement) agentType.LayerReference).TypeSimpleName;
+                _layerName = agentType.LayerReference.TypeSimpleName;
             }
 
             // Values has one slot per output property not marked Ignore.

@@ -153,10 +153,10 @@ namespace Mars.Core.Data.Compiler
             // call throws but later calls return early with TypeName still unset.
             _isInitialized = true;
             TypeName = Type.TypeSimpleName;
-            var globalConfig = Type.ModelDescription.SimulationConfig;
+            var simulationConfig = Type.ModelDescription.SimulationConfig;
             // Falls back to the invariant culture when there is no simulation config or it has no
             // input/output options, so formatting never depends on the host machine's culture.
-            Culture = globalConfig?.Globals.InputOutputOptions != null ? globalConfig.Globals.InputOutputOptions.CultureInfo : CultureInfo.InvariantCulture;
+            Culture = simulationConfig?.Globals.InputOutputOptions != null ? simulationConfig.Globals.InputOutputOptions.CultureInfo : CultureInfo.InvariantCulture;
         }
 
         /// <inheritdoc />

@@ -58,7 +58,7 @@ namespace Mars.Core.Data
             var table = mapping.DataContainer?.DataTable;
             return table != null
                 ? table.Import()
-                : ((IEnumerable<object>)mapping.Inputs).Import();
+                : mapping.Inputs.Import();
         }
 
         /// <summary>

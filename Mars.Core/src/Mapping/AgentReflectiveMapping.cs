@@ -29,7 +29,7 @@ namespace Mars.Core.Data.Mapping
         /// Supplies environments, layers and register/unregister callbacks to agent properties.
         /// Anything else goes to the base mapping.
         /// </summary>
-        protected override bool CustomPropertyMapping(PropertyType property, IReadOnlyCollection<IModelObject> dependencies, out object? o)
+        protected override bool CustomPropertyMapping(PropertyType property, IReadOnlyCollection<IModelObject> dependencies, out object resolvedValue)
         {
             var type = property.TypeReference;
             if (AgentTypeCatalog.EnvironmentType.IsAssignableFrom(type))
@@ -39,11 +39,11 @@ namespace Mars.Core.Data.Mapping
                 var environment = dependencies?.FirstOrDefault(type.IsInstanceOfType);
                 if (environment != null)
                 {
-                    o = environment;
+                    resolvedValue = environment;
                     return true;
                 }
 
-                o = default;
+                resolvedValue = default;
                 return false;
             }
 
@@ -51,9 +51,9 @@ namespace Mars.Core.Data.Mapping
             {
                 // A layer known to the model resolver wins over one found among the dependencies.
                 if (!_modelResolver.Layers.TryGetValue(type, out var layerDependency))
-                    o = dependencies?.FirstOrDefault(type.IsInstanceOfType);
+                    resolvedValue = dependencies?.FirstOrDefault(type.IsInstanceOfType);
                 else
-                    o = layerDependency;
+                    resolvedValue = layerDependency;
 
                 // Reports a mapping even when no layer was found, so the property may be set to
                 // null.
@@ -62,24 +62,24 @@ namespace Mars.Core.Data.Mapping
 
             if (AgentTypeCatalog.RegisterAgent.IsAssignableFrom(type))
             {
-                o = _runtimeModel.RegisterAgent;
+                resolvedValue = _runtimeModel.RegisterAgent;
                 return true;
             }
 
             if (AgentTypeCatalog.UnregisterAgent.IsAssignableFrom(type))
             {
-                o = _runtimeModel.UnregisterAgent;
+                resolvedValue = _runtimeModel.UnregisterAgent;
                 return true;
             }
 
-            return base.CustomPropertyMapping(property, dependencies, out o);
+            return base.CustomPropertyMapping(property, dependencies, out resolvedValue);
         }
 
         /// <summary>
         /// Like the property mapping, but a missing environment or layer throws, because a
         /// constructor cannot proceed without its argument.
         /// </summary>
-        protected override bool CustomParameterMapping(ParameterInfo parameter, IReadOnlyCollection<IModelObject>? dependencies,
+        protected override bool CustomParameterMapping(ParameterInfo parameter, IReadOnlyCollection<IModelObject> dependencies,
             out object resolvedValue) 
         {
             if (AgentTypeCatalog.EnvironmentType.IsAssignableFrom(parameter.ParameterType))

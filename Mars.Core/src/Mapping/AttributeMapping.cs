@@ -22,15 +22,9 @@ namespace Mars.Core.Data.Mapping
             {
                 //Ultra fast mapping for geometry objects (POIs etc.)
                 case IGeometryData geometryData when property?.IsPosition == true:
-                {
-                    var value = MapToPoint(geometryData);
-                    return value;
-                }
+                    return MapToPoint(geometryData);
                 case IGeometryData geometryData when property?.IsGeometry == true:
-                {
-                    var value = geometryData.Geometry;
-                    return value;
-                }
+                    return geometryData.Geometry;
                 //Default behaviour for shapefiles
                 case IStringData stringData:
                     return stringData.Content;

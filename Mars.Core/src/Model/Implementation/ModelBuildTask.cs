@@ -149,13 +149,13 @@ namespace Mars.Core.Model.Implementation
         {
             // Properties without a description are skipped, since a null Description makes the
             // comparison false, as are those marked Ignore.
-            foreach (var pair in type.Properties.Select(pair => pair.Value)
-                .Where(pair => pair.Description?.Ignore == false))
+            foreach (var property in type.Properties.Select(pair => pair.Value)
+                .Where(property => property.Description?.Ignore == false))
             {
-                var propertyInfoName = pair.PropertyInfo.Name;
+                var propertyInfoName = property.PropertyInfo.Name;
                 // The described name is the config key; the CLR property name is the fallback and
                 // still matches below, so either spelling in the config works.
-                var propertyName = pair.Description?.Name ?? propertyInfoName;
+                var propertyName = property.Description?.Name ?? propertyInfoName;
 
                 var mapping = type.Mapping.IndividualMapping.FirstOrDefault(m =>
                     Equals(m.Name, propertyName) || Equals(m.Name, propertyInfoName));
@@ -164,12 +164,12 @@ namespace Mars.Core.Model.Implementation
                 {
                     // A mapped value needs a setter to be injected, so a read-only property with a
                     // mapping is rejected up front.
-                    if (!pair.PropertyInfo.CanWrite)
+                    if (!property.PropertyInfo.CanWrite)
                     {
                         throw new InvalidMappingException($"Missing setter for layer property" +
-                            $" '{pair.Name}' with mapping '{mapping.Name}'.");
+                            $" '{property.Name}' with mapping '{mapping.Name}'.");
                     }
-                    var ret = mapping.Value?.Value(pair.TypeReference);
+                    var ret = mapping.Value?.Value(property.TypeReference);
                     // Properties are always set by their CLR name, whatever name matched the
                     // mapping.
                     typeBuilder.WithProperty(propertyInfoName, ret);
@@ -177,7 +177,7 @@ namespace Mars.Core.Model.Implementation
                 else
                 {
                     // Required properties must be mapped; a default value is not enough.
-                    if (pair.Description?.Required == true)
+                    if (property.Description?.Required == true)
                     {
                         throw new InvalidMappingException($"Missing required input for layer" +
                             $" property '{propertyName}'.");
@@ -185,7 +185,7 @@ namespace Mars.Core.Model.Implementation
 
                     // Unmapped layer-typed properties are left to property autowiring, which
                     // injects the other layer.
-                    if (LayerType.IsLayerType(pair.TypeReference))
+                    if (LayerType.IsLayerType(property.TypeReference))
                     {
                         continue;
                     }
@@ -194,7 +194,7 @@ namespace Mars.Core.Model.Implementation
                     {
                         // An unmapped, optional property is set to its type's default, which
                         // overrides any initializer in the class.
-                        var defaultValue = pair.TypeReference.GetDefaultValue();
+                        var defaultValue = property.TypeReference.GetDefaultValue();
 
                         typeBuilder.WithProperty(propertyInfoName, defaultValue);
                     }

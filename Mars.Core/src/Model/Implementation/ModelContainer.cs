@@ -201,7 +201,7 @@ namespace Mars.Core.Model.Implementation
         }
 
         /// <summary>
-        /// <inheritdoc cref="ModelDescription.BuildOrder"/>>
+        /// <inheritdoc cref="IModelContainer.BuildOrder"/>>
         /// </summary>
         /// <param name="description">existing model description</param>
         public IList<LayerType> BuildOrder(ModelDescription description)
@@ -353,7 +353,7 @@ namespace Mars.Core.Model.Implementation
         }
 
         /// <summary>
-        /// <inheritdoc cref="IModelProvider.Layers"/>>
+        /// <inheritdoc cref="IModelResolver.Layers"/>>
         /// </summary>
         public IDictionary<Type, ILayer> Layers
         {
@@ -409,13 +409,13 @@ namespace Mars.Core.Model.Implementation
                 pair.Value.Interfaces.Append(pair.Value.MetaType).Select(type => (type, pair.Key)));
 
             var dict = new Dictionary<Type, ILayer>();
-            foreach (var (i, k) in typePairs)
+            foreach (var (type, layer) in typePairs)
             {
                 // The first layer to claim a type keeps it; for IX above, the second layer is only
                 // reachable through its own class.
-                if (!dict.ContainsKey(i))
+                if (!dict.ContainsKey(type))
                 {
-                    dict.Add(i, k);
+                    dict.Add(type, layer);
                 }
             }
 

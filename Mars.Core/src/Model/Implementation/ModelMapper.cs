@@ -141,13 +141,13 @@ namespace Mars.Core.Model.Implementation
         /// </summary>
         private static void MatchOutputFilter([NotNull] TypeMapping mapping, [NotNull] TypeElement type)
         {
-            foreach (var individualMapping in mapping.OutputFilter)
+            foreach (var filter in mapping.OutputFilter)
             {
                 // Output filters without a name are skipped, since a null key cannot be looked up.
-                if (individualMapping.Name is not null &&
-                    type.Properties.TryGetValue(individualMapping.Name, out var propertyType))
+                if (filter.Name is not null &&
+                    type.Properties.TryGetValue(filter.Name, out var propertyType))
                 {
-                    individualMapping.PropertyElement = propertyType;
+                    filter.PropertyElement = propertyType;
                 }
             }
         }
@@ -179,9 +179,8 @@ namespace Mars.Core.Model.Implementation
             // Files that are not valid leave DataContainer unchanged.
             if (FileClientUtils.IsValidFile(mapping.File))
             {
-                // The cast passes a null through, so a valid file that is not CSV sets
-                // DataContainer to null.
-                mapping.DataContainer = (IDataContainer) ModelFileResolver.ResolveFile(mapping);
+                // A valid file that is not CSV sets DataContainer to null.
+                mapping.DataContainer = ModelFileResolver.ResolveFile(mapping);
             }
         }
     }
