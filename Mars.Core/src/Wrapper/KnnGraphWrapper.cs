@@ -292,7 +292,7 @@ namespace Mars.Core.Data.Wrapper
          try
          {
             _lock.EnterReadLock();
-            IEnumerable<int> temp;
+            IEnumerable<int> keys;
 
             if (OnlyPointGeometries)
             {
@@ -300,7 +300,7 @@ namespace Mars.Core.Data.Wrapper
                   .OrderBy(elem => elem.Distance);
 
                // The entity key is read back from the third slot of the stored item.
-               temp = searchResult.Select(elem => (int)elem.Item[2]);
+               keys = searchResult.Select(elem => (int)elem.Item[2]);
             }
             else
             {
@@ -310,14 +310,14 @@ namespace Mars.Core.Data.Wrapper
 
                // Elements are ranked by distance from the query point to the whole geometry, so
                // each key appears at most once here.
-               temp = ordered.Select(pair => pair.Key).Take(k);
+               keys = ordered.Select(pair => pair.Key).Take(k);
             }
 
             // In the graph branch, the k nearest items can share keys, so after de-duplication
             // fewer than k keys may come back. For example, with k = 3 and two items from entity
             // 5, at most two keys are returned.
-            foreach (int num in temp.Distinct())
-               yield return num;
+            foreach (int key in keys.Distinct())
+               yield return key;
          }
          finally
          {

@@ -100,7 +100,7 @@ namespace Mars.Core.Data.Wrapper
             _simulationIdentifier = simulationIdentifier.Replace("-", "_");
             _sourceTable = $"{_simulationIdentifier}.{sourceIdentifier.Replace("-", "_")}";
 
-            var cb = new NpgsqlConnectionStringBuilder
+            var builder = new NpgsqlConnectionStringBuilder
             {
                 Host = connectionOptions.Host,
                 Port = connectionOptions.Port,
@@ -108,7 +108,7 @@ namespace Mars.Core.Data.Wrapper
                 Password = connectionOptions.HostPassword,
                 SearchPath = _simulationIdentifier,
             };
-            this._connection = new NpgsqlConnection(cb.ConnectionString);
+            this._connection = new NpgsqlConnection(builder.ConnectionString);
         }
 
         private void SetupDatamodel()
@@ -126,8 +126,7 @@ namespace Mars.Core.Data.Wrapper
         {
             using (var checkCommand = _connection.CreateCommand())
             {
-                const string sql = "SELECT EXISTS (SELECT name FROM pg_available_extensions where name = 'postgis')";
-                checkCommand.CommandText = sql;
+                checkCommand.CommandText = "SELECT EXISTS (SELECT name FROM pg_available_extensions where name = 'postgis')";
                 // The extension is created when the server offers it, and when it does not setup
                 // stops with an exception.
                 if (checkCommand.ExecuteScalar().Value<bool>())
@@ -137,7 +136,7 @@ namespace Mars.Core.Data.Wrapper
                     {
                         checkCommand.ExecuteNonQuery();
                     }
-                    catch (PostgresException e) when (e.SqlState == "58P01")
+                    catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UndefinedFile)
                     {
                         throw new ArgumentException(
                             $"The PostgreSQL database has the 'postgis' plugin, but it could not be activated. " +
@@ -155,8 +154,7 @@ namespace Mars.Core.Data.Wrapper
         {
             using (var checkCommand = _connection.CreateCommand())
             {
-                const string sql = "SELECT EXISTS (SELECT extname FROM pg_extension where extname = 'postgis_raster')";
-                checkCommand.CommandText = sql;
+                checkCommand.CommandText = "SELECT EXISTS (SELECT extname FROM pg_extension where extname = 'postgis_raster')";
                 if (checkCommand.ExecuteScalar().Value<bool>())
                 {
                     checkCommand.CommandText = "CREATE EXTENSION IF NOT EXISTS postgis_raster;";
@@ -164,7 +162,7 @@ namespace Mars.Core.Data.Wrapper
                     {
                         checkCommand.ExecuteNonQuery();
                     }
-                    catch (PostgresException e) when (e.SqlState == "58P01")
+                    catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UndefinedFile)
                     {
                         throw new ArgumentException(
                             $"The PostgreSQL database has the 'postgis' plugin, but it could not be activated. " +
@@ -203,7 +201,7 @@ namespace Mars.Core.Data.Wrapper
                 key integer PRIMARY KEY, 
                 is_ring boolean, 
                 geom geography
-                {(extraProperties.Count > 0 ? "," + string.Join(", ", extraProperties.Select(type => $"\"{type.Key.ToLowerInvariant()}\" {SqlType(type.Value.TypeReference)}")) : "")}
+                {(extraProperties.Count > 0 ? "," + string.Join(", ", extraProperties.Select(property => $"\"{property.Key.ToLowerInvariant()}\" {SqlType(property.Value.TypeReference)}")) : "")}
             );";
                 }
                 else
@@ -226,9 +224,9 @@ namespace Mars.Core.Data.Wrapper
         /// geometry or position properties, which are held in geom.
         /// </summary>
         private List<KeyValuePair<string, PropertyType>> ExtraProperties =>
-            _typeElement?.Properties.Where(type =>
-                type.Value.IsMappingProperty && type.Key != "key" && type.Key != "is_ring" && type.Key != "geom" &&
-                !type.Value.IsGeometry && !type.Value.IsPosition).ToList() ?? new List<KeyValuePair<string, PropertyType>>();
+            _typeElement?.Properties.Where(property =>
+                property.Value.IsMappingProperty && property.Key != "key" && property.Key != "is_ring" && property.Key != "geom" &&
+                !property.Value.IsGeometry && !property.Value.IsPosition).ToList() ?? new List<KeyValuePair<string, PropertyType>>();
 
         private static string SqlType(Type type) => Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) switch
         {
@@ -264,7 +262,7 @@ namespace Mars.Core.Data.Wrapper
                     {
                         command.ExecuteNonQuery();
                     }
-                    catch (PostgresException e) when (e.SqlState == "23505")
+                    catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UniqueViolation)
                     {
                         throw new ArgumentException($"The key '{key}' was already inserted");
                     }
@@ -358,10 +356,9 @@ namespace Mars.Core.Data.Wrapper
             using (var command  = new NpgsqlCommand { Connection = Connection })
             {
                 var conditions = CompileConditions(query.SelectionClause, command);
-                string sql = !string.IsNullOrEmpty(conditions)
+                command.CommandText = !string.IsNullOrEmpty(conditions)
                     ? $"SELECT key FROM {_sourceTable} WHERE {conditions}"
                     : $"SELECT key FROM {_sourceTable}";
-                command.CommandText = sql;
                 using (var reader = command.ExecuteReader(System.Data.CommandBehavior.Default))
                     while(reader.Read())
                     {
@@ -386,7 +383,7 @@ namespace Mars.Core.Data.Wrapper
                     var parameterName = "v" + command.Parameters.Count;
                     // A null value is sent as DBNull, and a comparison against NULL with = or !=
                     // matches no row in SQL.
-                    command.Parameters.AddWithValue(parameterName, (object)eqCondition.Value ?? DBNull.Value);
+                    command.Parameters.AddWithValue(parameterName, eqCondition.Value ?? DBNull.Value);
                     return eqCondition.IsNegated
                         ? $"{eqCondition.Attribute} != @{parameterName}"
                         : $"{eqCondition.Attribute} = @{parameterName}";

@@ -129,10 +129,10 @@ namespace Mars.Core.Data.Wrapper.Document
             MultiPolygon multiPolygon)
         {
             // Each member polygon becomes one GeoJSON polygon with its shell and holes.
-            var enumerable = multiPolygon.OfType<Polygon>().Select(geometry =>
+            var polygons = multiPolygon.OfType<Polygon>().Select(geometry =>
                 ((GeoJsonPolygon<GeoJson2DCoordinates>)CreateGeoJsonPolygon(geometry)).Coordinates);
 
-            return GeoJson.MultiPolygon(enumerable.ToArray());
+            return GeoJson.MultiPolygon(polygons.ToArray());
         }
 
         private static GeoJsonPoint<GeoJson2DCoordinates> CreateGeoJsonPoint(
@@ -146,23 +146,23 @@ namespace Mars.Core.Data.Wrapper.Document
         {
             // OfType keeps only Point members, so any member that is not a Point is left out of
             // the result.
-            var enumerable = multiPoint.Geometries.OfType<Point>()
+            var positions = multiPoint.Geometries.OfType<Point>()
                 .Select(p => new GeoJson2DCoordinates(p.X, p.Y));
-            return new GeoJsonMultiPoint<GeoJson2DCoordinates>(new GeoJsonMultiPointCoordinates<GeoJson2DCoordinates>(enumerable));
+            return new GeoJsonMultiPoint<GeoJson2DCoordinates>(new GeoJsonMultiPointCoordinates<GeoJson2DCoordinates>(positions));
         }
 
         private static GeoJsonGeometry<GeoJson2DCoordinates> CreateGeoJsonMultiLineString(
             MultiLineString multiLineString)
         {
             // Each member line string becomes one coordinate list, in the same order.
-            var enumerable1 = multiLineString.Geometries.OfType<LineString>().Select(p1 =>
+            var lineStrings = multiLineString.Geometries.OfType<LineString>().Select(lineString =>
             {
-                var enumerable2 = p1.CoordinateEnumerable().Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y));
-                return new GeoJsonLineStringCoordinates<GeoJson2DCoordinates>(enumerable2);
+                var positions = lineString.CoordinateEnumerable().Select(coordinate => new GeoJson2DCoordinates(coordinate.X, coordinate.Y));
+                return new GeoJsonLineStringCoordinates<GeoJson2DCoordinates>(positions);
             });
             
             return new GeoJsonMultiLineString<GeoJson2DCoordinates>(
-                new GeoJsonMultiLineStringCoordinates<GeoJson2DCoordinates>(enumerable1));
+                new GeoJsonMultiLineStringCoordinates<GeoJson2DCoordinates>(lineStrings));
         }
 
         private static LinearRing CreateLinearRing(GeoJsonLineString<GeoJson2DCoordinates> linearRing)
@@ -190,11 +190,10 @@ namespace Mars.Core.Data.Wrapper.Document
 
         private static Polygon CreatePolygon(GeoJsonPolygonCoordinates<GeoJson2DCoordinates> geoJsonPolygon)
         {
-            // The exterior ring is cast to line string coordinates to reach its positions. The
-            // closing position is kept, so the LinearRing stays closed.
+            // The closing position of the exterior ring is kept, so the LinearRing stays closed.
             var polygon = new Polygon(
                 new LinearRing(
-                    ((GeoJsonLineStringCoordinates<GeoJson2DCoordinates>)geoJsonPolygon.Exterior).Positions
+                    geoJsonPolygon.Exterior.Positions
                     .Select(externalCoordinate => new Coordinate(externalCoordinate.X, externalCoordinate.Y))
                         .ToArray()));
 
@@ -203,7 +202,7 @@ namespace Mars.Core.Data.Wrapper.Document
             var holes = geoJsonPolygon.Holes
                 .Select(holeRing => new Polygon(
                     new LinearRing(
-                        ((GeoJsonLineStringCoordinates<GeoJson2DCoordinates>)holeRing)
+                        holeRing
                         .Positions.Select(externalCoordinate =>
                             new Coordinate(externalCoordinate.X, externalCoordinate.Y))
                             .ToArray())));
@@ -212,7 +211,7 @@ namespace Mars.Core.Data.Wrapper.Document
             // difference does not yield a single Polygon, for example when a hole splits the area
             // into a MultiPolygon, the cast throws.
             return holes.Aggregate(polygon,
-                (Func<Polygon, Polygon, Polygon>)((current, hole) => (Polygon)current.Difference(hole)));
+                (current, hole) => (Polygon)current.Difference(hole));
         }
 
         private static MultiPolygon CreateMultiPolygon(

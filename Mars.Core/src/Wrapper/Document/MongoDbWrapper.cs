@@ -52,7 +52,7 @@ namespace Mars.Core.Data.Wrapper.Document
 			
 			// The runtime collection is dropped on construction, so every wrapper starts with no
 			// spatial records from an earlier run.
-			_mongoConnection.DropCollection(sourceIdentifier + "_runtime");
+			_mongoConnection.DropCollection(_runtimeSource);
 
 			//Creating indexes
 			IndexKeysDefinitionBuilder<MongoSpatialObject> indexBuilder = Builders<MongoSpatialObject>.IndexKeys;
@@ -170,7 +170,7 @@ namespace Mars.Core.Data.Wrapper.Document
 			upperRight = Position.CreatePosition(upperRight.X + 1E-10, upperRight.Y + 1E-10);
 			// Ring order is lower-left, upper-left, upper-right, lower-right and back to
 			// lower-left, so the ring is closed.
-			Geometry boundingBox = new Polygon(new LinearRing(new []
+			var boundingBox = new Polygon(new LinearRing(new []
 			{
 				 PositionHelper.ToCoordinate(lowerLeft),
 				 new Coordinate(lowerLeft.X, upperRight.Y),
@@ -179,11 +179,9 @@ namespace Mars.Core.Data.Wrapper.Document
 				 PositionHelper.ToCoordinate(lowerLeft)
 			}));
 			
-			FilterDefinition<MongoSpatialObject> filter = Builders<MongoSpatialObject>.Filter.GeoWithin(o => o.Geometry, MongoDbGeoJsonFactory.CreateGeoJsonPolygon((Polygon) boundingBox));
-			List<int> list = SpatialCollection.Find(filter)
-			                                  .Project(o => o.Key).ToList();
-
-			return list;
+			FilterDefinition<MongoSpatialObject> filter = Builders<MongoSpatialObject>.Filter.GeoWithin(o => o.Geometry, MongoDbGeoJsonFactory.CreateGeoJsonPolygon(boundingBox));
+			return SpatialCollection.Find(filter)
+			                        .Project(o => o.Key).ToList();
 		}
 
 		public IEnumerable<int> Circle(Position source, double radius)
@@ -217,8 +215,8 @@ namespace Mars.Core.Data.Wrapper.Document
 		{
 			FilterDefinition<MongoSpatialObject>  filter = Builders<MongoSpatialObject>.Filter.Empty;
 			// Loads every document into memory before converting the geometries back.
-			List<MongoSpatialObject> projection = SpatialCollection.Find(filter).ToList();
-			return projection.Select(o =>
+			List<MongoSpatialObject> documents = SpatialCollection.Find(filter).ToList();
+			return documents.Select(o =>
 			{
 					var mongoGeometry = MongoDbGeoJsonFactory.CreateGeometry(o.Geometry);
 					return new GeometryData(o.Key, mongoGeometry);

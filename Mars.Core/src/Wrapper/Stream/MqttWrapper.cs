@@ -18,11 +18,11 @@ namespace Mars.Core.Data.Wrapper.Stream
         public MqttWrapper(IConfigLoader config, ISerializerManager serializer, MqttOptions options) : base(config, serializer, options)
         {
             var factory = new MqttServerFactory();
-            var b = new MqttServerOptionsBuilder()
+            var optionsBuilder = new MqttServerOptionsBuilder()
                     .WithDefaultEndpoint()
                     .WithConnectionBacklog(100)
                     .WithDefaultEndpointPort(1884);
-            _server = factory.CreateMqttServer(b.Build());
+            _server = factory.CreateMqttServer(optionsBuilder.Build());
             _server.ClientConnectedAsync += OnOpen;
             _server.ClientDisconnectedAsync += OnClose;
             _server.InterceptingPublishAsync += OnMessage;

@@ -28,7 +28,7 @@ namespace Mars.Core.Data.Wrapper.Stream
             var values = raster.SerializeValueCells();
             // The cell size and values are written with the invariant culture, like the positions
             // in SerializeEntities.
-            return FormattableString.Invariant($"{{\"typeName\":\"{logger.Type.Name.ToString()}\",\"t\":{logger.ProxyKey},\"cellHeight\":{raster.CellHeight},\r\n\"cellWidth\":{raster.CellWidth},\"cellWidth\":{raster.CellWidth},\"cells\":[{string.Join(",", values.Select(value => value.ToString(CultureInfo.InvariantCulture)))}]}}");
+            return FormattableString.Invariant($"{{\"typeName\":\"{logger.Type.Name}\",\"t\":{logger.ProxyKey},\"cellHeight\":{raster.CellHeight},\r\n\"cellWidth\":{raster.CellWidth},\"cellWidth\":{raster.CellWidth},\"cells\":[{string.Join(",", values.Select(value => value.ToString(CultureInfo.InvariantCulture)))}]}}");
 #pragma warning restore 252,253
         }
 

@@ -56,9 +56,9 @@ namespace Mars.Core.Data.Wrapper.Stream
             var reasonText =
                 $"Closing application and websocket-hub API on server '{Server.Address}:{Server.Port}'";
 
-            foreach (var session in _services.Values)
-                foreach (var activeSession in session.Sessions)
-                    session.CloseSession(activeSession.ID, CloseStatusCode.Normal, reasonText);
+            foreach (var sessionManager in _services.Values)
+                foreach (var activeSession in sessionManager.Sessions)
+                    sessionManager.CloseSession(activeSession.ID, CloseStatusCode.Normal, reasonText);
 
             if (Server?.IsListening == true)
                 Server.Stop(CloseStatusCode.Normal, reasonText);
