@@ -92,9 +92,9 @@ namespace Mars.Example
 				Console.WriteLine($"{sheep.Name} walked to ({sheep.X:0.##}, {sheep.Y:0.##})");
 			}
 
-			var sheepAtTheWell = pasture.Environment.Explore(new ConeExplorationView
+			var seenFromTheGate = pasture.Environment.Explore(new ConeExplorationView
 				{ Source = Position.CreatePosition(0, 5), Bearing = 90, Distance = 6, Angle = 30 });
-			Console.WriteLine($"Seen from the gate: {string.Join(", ", sheepAtTheWell.Select(sheep => sheep.Name))}");
+			Console.WriteLine($"Seen from the gate: {string.Join(", ", seenFromTheGate.Select(sheep => sheep.Name))}");
 
 			foreach (var record in DomainDataImporter.Import("pasture.geojson").OfType<IStructuredDataGeometry>())
 			{
